@@ -73,7 +73,7 @@ namespace EPiServer.Migration
             XmlNode siteSetting = node.SelectSingleNode("epi:siteSettings", _nsmgr);
             if (siteSetting == null)
             {
-                MigrationEngine.CurrentContext.Log.Write(EPiServer.Log.Analyzers.LogLevel.Error, "SiteSetting element is missing");
+                MigrationEngine.CurrentContext.Log.Write(LogLevel.Error, "SiteSetting element is missing");
                 return;
             }
 

@@ -79,7 +79,7 @@ namespace EPiServer.Migration
             System.Web.Configuration.ProfileSection section = (System.Web.Configuration.ProfileSection)conf.GetSection("system.web/profile");
             if (section == null)
             {
-                MigrationEngine.CurrentContext.Log.Write(EPiServer.Log.Analyzers.LogLevel.Warning,
+                MigrationEngine.CurrentContext.Log.Write(LogLevel.Warning,
                     "There is NOT system.web/profile section in application config file.");
                 return;
 
@@ -357,7 +357,7 @@ namespace EPiServer.Migration
                         if (!_warnedDomainUsers.Contains(userName))
                         {
                             _warnedDomainUsers.Add(userName);
-                            MigrationEngine.CurrentContext.Log.Write(EPiServer.Log.Analyzers.LogLevel.Warning,
+                            MigrationEngine.CurrentContext.Log.Write(LogLevel.Warning,
                                 string.Format("Skipping to remove domain name for user '{0}' because username '{1}' already exist", userName, newUserName));
                         }
                     }

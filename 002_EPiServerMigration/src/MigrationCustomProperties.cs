@@ -6,7 +6,6 @@ using System.CodeDom;
 using System.CodeDom.Compiler;
 using EPiServer.Core;
 using EPiServer.Security;
-using EPiServer.Log.Analyzers;
 
 namespace EPiServer.Migration
 {

@@ -139,6 +139,8 @@ namespace EPiServer.Migration
         public abstract string UiUrl { get; }
         public abstract string UtilUrl { get;}
         public abstract string ConnectionString { get; set; } 
+        public virtual bool IsOracle { get { return false; } }
+        public virtual string RootDir { get { return "/"; } }
 
         /// <summary>
         /// Validates that the web.config file can be accessed, that EPiServer.config and
