@@ -1,0 +1,5 @@
+<%@ Page Language="C#" %>
+<html>
+<head><title></title></head>
+<body></body>
+</html>
