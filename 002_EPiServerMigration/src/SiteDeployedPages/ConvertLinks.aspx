@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" Src="ConvertLinks.aspx.cs" Inherits="EPiServer.Migration.ConvertLinks" %>
