@@ -102,6 +102,7 @@ namespace EPiServer.Migration
         private void MigrateDbData(object sender, EventArgs e)
         {
             MigrationEngine.CurrentContext.Events.Fire_ActivityStepStart(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Start Migrating database"));
+            MigrationEngine.CurrentContext.Events.Fire_BeforeDataBaseMigration(this, new MigrationEventArgs(MigrationEngine.CurrentContext));
             MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Migrating database data...");
 
             DataAccess dataAccess = DataAccess.CreateInstance(MigrationEngine.CurrentContext.ConfigurationHandler.SourceConfig);
@@ -270,6 +271,7 @@ namespace EPiServer.Migration
         private void FinalizeDbSchema(object sender, EventArgs e)
         {
             MigrationEngine.CurrentContext.Events.Fire_ActivityStepStart(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Start Finalizing database schema"));
+            MigrationEngine.CurrentContext.Events.Fire_BeforeDbSchemaFinalized(this, new MigrationEventArgs(MigrationEngine.CurrentContext));
             MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Finalizing database schema...");
 
             DataAccess dataAccess = DataAccess.CreateInstance(MigrationEngine.CurrentContext.ConfigurationHandler.SourceConfig);
@@ -303,6 +305,7 @@ namespace EPiServer.Migration
         private void MigrateFiles(object sender, EventArgs e)
         {
             MigrationEngine.CurrentContext.Events.Fire_ActivityStepStart(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Start Migrating files"));
+            MigrationEngine.CurrentContext.Events.Fire_BeforeFileMigration(this, new MigrationEventArgs(MigrationEngine.CurrentContext));
             MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Migrating files...");
 
             // List of FileRoot id's (source nuid) for which migration failed
@@ -410,6 +413,7 @@ namespace EPiServer.Migration
         private void MigrateLinks(object sender, EventArgs e)
         {
             MigrationEngine.CurrentContext.Events.Fire_ActivityStepStart(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Start Migrating links"));
+            MigrationEngine.CurrentContext.Events.Fire_BeforeLinkMigration(this, new MigrationEventArgs(MigrationEngine.CurrentContext));
             MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Migrating links");
 
             // Link conversion runs inside the target site, so without IIS running the step logs an
@@ -646,6 +650,7 @@ namespace EPiServer.Migration
         private void UpdateWebConfig(object sender, EventArgs e)
         {
             MigrationEngine.CurrentContext.Events.Fire_ActivityStepStart(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Start Updating WebConfig"));
+            MigrationEngine.CurrentContext.Events.Fire_BeforeUpdateWebConfig(this, new MigrationEventArgs(MigrationEngine.CurrentContext));
 
             FileInfo webconfig = new FileInfo(MigrationEngine.CurrentContext.ConfigurationHandler.TargetConfig.Location);
             // Both letter cases of the file name map to the same lowercase backup name; if a
@@ -688,6 +693,9 @@ namespace EPiServer.Migration
 
             MigrationEngine.CurrentContext.ConfigurationHandler.TargetConfig.Save();
 
+            if (MigrationEngine.CurrentContext.State != MigrationState.Stopping)
+                MigrationEngine.CurrentContext.Events.Fire_AfterUpdateWebConfig(this, new MigrationEventArgs(MigrationEngine.CurrentContext));
+
             MigrationEngine.CurrentContext.Events.Fire_ActivityStepCompleted(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Complete Updating WebConfig"));
         }
 
@@ -699,6 +707,7 @@ namespace EPiServer.Migration
         private void UpdateObjectStore(object sender, EventArgs e)
         {
             MigrationEngine.CurrentContext.Events.Fire_ActivityStepStart(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Start Updating Object Store"));
+            MigrationEngine.CurrentContext.Events.Fire_BeforeObjectStoreMigration(this, new MigrationEventArgs(MigrationEngine.CurrentContext));
             MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Migrating Object Store...");
 
             ObjectStoreHandler.Update(MigrationEngine.CurrentContext);
@@ -725,12 +734,17 @@ namespace EPiServer.Migration
         private void CreateMissingTemplateFiles(object sender, EventArgs e)
         {
             MigrationEngine.CurrentContext.Events.Fire_ActivityStepStart(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Start Creating Missing Template Files"));
+            MigrationEngine.CurrentContext.Events.Fire_BeforeCreatingMissingFile(this, new MigrationEventArgs(MigrationEngine.CurrentContext));
             MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Creating missing template files...");
 
             MissingTemplateFileCreator.CreateMissingTemplateFiles(MigrationEngine.CurrentContext);
 
             if (MigrationEngine.CurrentContext.State != MigrationState.Stopping)
             {
+                MigrationEngine.CurrentContext.Events.Fire_AfterCreatingMissingFile(
+                    this,
+                    new MigrationEventArgs(MigrationEngine.CurrentContext));
+
                 MigrationEngine.CurrentContext.Log.Write(
                     LogLevel.Information,
                     "Finished creating missing template files");
