@@ -1,0 +1,3 @@
+/* Stand-in: drops the old object store schemas once their items are read. That work is the database's own schema upgrade, which nothing in this project shows; this script does nothing. */
+SET NOCOUNT ON
+GO

@@ -1,0 +1,3 @@
+/* Stand-in: drops the old version's stored procedures. That work is the database's own schema upgrade, which nothing in this project shows; this script does nothing. */
+BEGIN NULL; END;
+/

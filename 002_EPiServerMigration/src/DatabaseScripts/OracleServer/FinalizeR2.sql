@@ -1,0 +1,3 @@
+/* Stand-in: finalizes the R2 schema. That work is the database's own schema upgrade, which nothing in this project shows; this script does nothing. */
+BEGIN NULL; END;
+/

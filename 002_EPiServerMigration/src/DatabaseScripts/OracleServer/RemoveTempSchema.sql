@@ -1,0 +1,3 @@
+/* Drops the copy made by CreateTempSchema.sql. */
+DROP TABLE tblSchemaTemp
+/
