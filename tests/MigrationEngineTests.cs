@@ -9,7 +9,6 @@ namespace EPiServer.Migration.Tests
 		[Fact]
 		public void LoadReportsSourceFileSystemFoldersThatDoNotExist()
 		{
-			MigrationEngine.Reset();
 			TestSites sites = new TestSites(string.Empty,
 				"<handlers><handler virtualName='Upload' virtualShare='false' pageDirectory='True' type='EPiServer.FileSystem.Handler.NativeFileSystem,EPiServer' /></handlers>");
 

@@ -116,8 +116,8 @@ namespace EPiServer.Migration
                     {
                         MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Converting the first site");
 
-                        SetSiteSettingAttribute(sitesNode, "siteShortName", "siteShortName" + Convert.ToString(i));
-                        SetSiteSettingAttribute(sitesNode, "enableRemoteEvents", (subscribeRemoteEnents ? "true" : "false"));
+                        SetSiteSettingAttribute(sitesNode.FirstChild, "siteShortName", "siteShortName" + Convert.ToString(i));
+                        SetSiteSettingAttribute(sitesNode.FirstChild, "enableRemoteEvents", (subscribeRemoteEnents ? "true" : "false"));
                     }
                     else
                     {

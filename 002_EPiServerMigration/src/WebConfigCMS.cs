@@ -458,9 +458,8 @@ namespace EPiServer.Migration
 						httpHandler.Attributes.Append(CreateAttribute("type", "EPiServer.Web.StaticFileHandler, EPiServer"));
                         if (!IsIIS7)
                             httpHandler.Attributes.Append(CreateAttribute("validate", "true"));
+                        httpHandlers.AppendChild(httpHandler);
 						
-						// The wildcard add element is never appended; only the WebResource.axd
-						// handler ends up in the template.
 						httpHandler = WebConfigXml.CreateElement("add");
 						if (IsIIS7)
                             httpHandler.Attributes.Append(CreateAttribute("name", "webresources"));
