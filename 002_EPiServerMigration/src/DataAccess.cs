@@ -175,7 +175,7 @@ namespace EPiServer.Migration
                 if (!_commandTimeout.HasValue)
                 {
                     //Get command timeout property from application configuration file.
-                    Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                    System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
                     MigrationSection section = config.GetSection("migration") as MigrationSection;
                     _commandTimeout = section.CommandTimeout;
                 }

@@ -75,7 +75,7 @@ namespace EPiServer.Migration
         {
             // Reads the profile properties declared in this tool's own config file. Only those
             // names are copied by the default branch of SetProperty.
-            Configuration conf = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            System.Configuration.Configuration conf = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             System.Web.Configuration.ProfileSection section = (System.Web.Configuration.ProfileSection)conf.GetSection("system.web/profile");
             if (section == null)
             {

@@ -317,7 +317,7 @@ namespace EPiServer.Migration
             if (!MigrationEngine.ConfigurationHandler.NewMigration)
             {
                 //We dont want to suggest static file root in update mode
-                string desionRelativePath = MigrationEngine.ConfigurationHandler.TargetConfig.StaticFileLocationTemplate;
+                XmlNode desionRelativePath = MigrationEngine.ConfigurationHandler.TargetConfig.StaticFileLocationTemplate;
                 MigrationEngine.ConfigurationHandler.TargetConfig.PhysicalVppRoot = PhysicalVppRoot;
             }
 
