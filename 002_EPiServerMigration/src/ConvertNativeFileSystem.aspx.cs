@@ -57,7 +57,7 @@ namespace EPiServer.Migration
 			StringWriter sw = new StringWriter(sb);
 			XmlTextWriter resultXml = new XmlTextWriter(sw);
 			resultXml.WriteStartElement("report");
-			if(String.IsNullOrEmpty(Request["nativePath"]) || String.IsNullOrEmpty(Request["vppRoot"]) || String.IsNullOrEmpty(Request["targetPath"]))
+			if(Request["stop"] == null && (String.IsNullOrEmpty(Request["nativePath"]) || String.IsNullOrEmpty(Request["vppRoot"]) || String.IsNullOrEmpty(Request["targetPath"])))
 			{
 				resultXml.WriteElementString("status", "stopped");
 				resultXml.WriteElementString("convertedPaths", "0");
@@ -115,6 +115,7 @@ namespace EPiServer.Migration
 		public static void StartConverting()
 		{
 			_currentProgress = LoadProgress();
+			_currentFailedNumber = 0;
 			DirectoryInfo sourceDir = new DirectoryInfo(_nativeFilePathRoot);
 			if (!sourceDir.Exists)
 			{

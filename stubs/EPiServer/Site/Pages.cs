@@ -12,12 +12,9 @@ namespace EPiServer.Core
 {
 	public partial class PageReference
 	{
-		public PageReference(int pageID)
+		public PageReference(int pageID) : this(pageID, 0, null)
 		{
-			ID = pageID;
 		}
-
-		public int ID { get; set; }
 
 		public static PageReference RootPage
 		{

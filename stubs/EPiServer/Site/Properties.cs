@@ -12,10 +12,6 @@ namespace EPiServer.Core
 
 		public bool IsModified { get; set; }
 	}
-
-	public partial class PropertyString : PropertyData
-	{
-	}
 }
 
 namespace EPiServer.SpecializedProperties
