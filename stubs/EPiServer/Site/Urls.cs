@@ -64,14 +64,15 @@ namespace EPiServer.Web
 	public partial class PermanentLinkMap
 	{
 		internal Guid Guid;
+		internal NameValueCollection Query;
 
 		public UrlBuilder PermanentLinkUrl
 		{
-			get { return new UrlBuilder("~/link/" + Guid.ToString("N") + ".aspx"); }
+			get { return new UrlBuilder("~/link/" + Guid.ToString("N") + ".aspx" + (Query.Count > 0 ? "?" + Query : string.Empty)); }
 		}
 	}
 
-	// Maps a site-local link to a page (its id query value) to the page's permanent link, for pages with a PageGUID.
+	// Maps a site-local link to a page (its id query value) to the page's permanent link, keeping its other query values, for pages with a PageGUID.
 	public partial class PermanentLinkMapStore
 	{
 		public static PermanentLinkMap Find(UrlBuilder url)
@@ -82,7 +83,9 @@ namespace EPiServer.Web
 				return null;
 			}
 			DataTable rows = DataAccessBase.Query("SELECT PageGUID FROM tblPage WHERE pkID = @p0 AND PageGUID IS NOT NULL", id);
-			return rows.Rows.Count == 0 ? null : new PermanentLinkMap { Guid = new Guid((string)rows.Rows[0][0]) };
+			NameValueCollection query = HttpUtility.ParseQueryString(url.QueryCollection.ToString());
+			query.Remove("id");
+			return rows.Rows.Count == 0 ? null : new PermanentLinkMap { Guid = new Guid((string)rows.Rows[0][0]), Query = query };
 		}
 
 		public static bool TryToPermanent(string url, out string permanentUrl)
