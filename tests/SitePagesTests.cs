@@ -118,11 +118,11 @@ namespace EPiServer.Migration.Tests
 		public void RobotLinksBecomePageLinksOrPermanentLinksAndOneThatCannotBeReadIsLeftAndLogged()
 		{
 			_site.Sql("INSERT INTO tblPageDefinition VALUES (12, 1, 4, 'Link'), (13, 1, 3, 'Text');" +
-				"INSERT INTO tblPage VALUES (30, 1, 1, 1, '" + Guid30 + "'), (31, 1, 1, 1, NULL);" +
+				"INSERT INTO tblPage VALUES (30, 1, 1, 1, @p0), (31, 1, 1, 1, NULL);" +
 				"INSERT INTO tblPageLanguage VALUES (30, 1, 'Thirty', '/Templates/Page____30.aspx', 'thirty', 130), (31, 1, 'Thirty one', '/Templates/Page____31.aspx?mode=print', 'thirty-one', 131);" +
 				"INSERT INTO tblWorkPage VALUES (130, 30, 1, 'Thirty', 'http://bad host/Templates/Page____31.aspx', 'thirty'), (131, 31, 1, 'Thirty one', '/Templates/Page____31.aspx', 'thirty-one');" +
 				"INSERT INTO tblProperty VALUES (12, 30, 1, '/Templates/Page____31.aspx', NULL);" +
-				"INSERT INTO tblWorkProperty VALUES (130, 13, NULL, '<a href=\"/Templates/Page____30.aspx\">x</a>')");
+				"INSERT INTO tblWorkProperty VALUES (130, 13, NULL, '<a href=\"/Templates/Page____30.aspx\">x</a>')", Guid30);
 
 			Assert.Equal("completed", Text(_site.Poll(LinksPage, "props="), "status"));
 
