@@ -28,7 +28,7 @@ namespace EPiServer.Migration
 					case "--skip-profiles": MigrationEngine.MigrateProfiles = false; break;
 					case "--delete-domain-name": MigrationEngine.DeleteDomainName = true; break;
 					case "--properties": SiteRequestSupport.PropertiesToConvert = i + 1 < args.Length ? args[++i] : string.Empty; break;
-					default: files.Add(args[i]); break;
+					default: files.Add(Path.GetFullPath(args[i])); break;
 				}
 			}
 			if (files.Count < 1 || files.Count > 2)
