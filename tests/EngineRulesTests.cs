@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Xml;
 using Xunit;
 
@@ -35,13 +37,18 @@ namespace EPiServer.Migration.Tests
 				"<appSettings><add key='EPsHostUrl' value='http://second.example/' /><add key='EPnStartPage' value='30' /></appSettings></Enterprise><unifiedFileSystem>"));
 			File.WriteAllText(sites.TargetConfig,
 				"<configuration><episerver xmlns='http://EPiServer.Configuration.EPiServerSection'><sites><site applicationId='first'>" +
-				"<siteSettings siteUrl='http://first/cms/' uiUrl='http://first/cms/ui/' utilUrl='/util/' pageStartId='3' siteShortName='' enableRemoteEvents='' enableEvents='false' />" +
+				"<siteSettings siteUrl='http://first/cms/' uiUrl='http://first/cms/ui/' utilUrl='/util/' pageStartId='3' enableEvents='false' />" +
 				"</site></sites></episerver><system.web><httpModules /></system.web></configuration>");
 			WebConfigHandler saved = MigrationEngine.ConfigurationHandler;
 			MigrationEngine.ConfigurationHandler = new WebConfigHandler(new WebConfig4(sites.SourceConfig), new WebConfigCMS(sites.TargetConfig));
+			LanguageSetting languages = new LanguageSetting();
+			// Two language branches in the source database make the site multi-language.
+			typeof(LanguageSetting).GetField("_isMultiLanguage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(languages, true);
 			try
 			{
 				new EnterpriseSetting().UpdateWebConfig(true);
+				languages.SetShowGlobalizationUserInterface();
+				MigrationEngine.ConfigurationHandler.TargetConfig.Save();
 			}
 			finally
 			{
@@ -57,6 +64,7 @@ namespace EPiServer.Migration.Tests
 			XmlElement first = (XmlElement)site[0].SelectSingleNode("epi:siteSettings", ns);
 			Assert.Equal("siteShortName0", first.GetAttribute("siteShortName"));
 			Assert.Equal("true", first.GetAttribute("enableRemoteEvents"));
+			Assert.Equal("true", first.GetAttribute("uiShowGlobalizationUserInterface"));
 			Assert.Equal("*", ((XmlElement)site[0].SelectSingleNode("epi:siteHosts/epi:add", ns)).GetAttribute("name"));
 			XmlElement second = (XmlElement)site[1].SelectSingleNode("epi:siteSettings", ns);
 			Assert.Equal(string.Empty, ((XmlElement)site[1]).GetAttribute("applicationId"));
@@ -66,6 +74,7 @@ namespace EPiServer.Migration.Tests
 			Assert.Equal("http://second.example/util/", second.GetAttribute("utilUrl"));
 			Assert.Equal("30", second.GetAttribute("pageStartId"));
 			Assert.Equal("true", second.GetAttribute("enableEvents"));
+			Assert.Equal("true", second.GetAttribute("uiShowGlobalizationUserInterface"));
 			Assert.Equal(string.Empty, ((XmlElement)site[1].SelectSingleNode("epi:siteHosts/epi:add", ns)).GetAttribute("name"));
 			Assert.NotNull(target.SelectSingleNode("configuration/system.web/httpModules/add[@name='EventSubscriberHostModule']"));
 		}
@@ -122,6 +131,7 @@ namespace EPiServer.Migration.Tests
 			Assert.Equal("created by", target._stamp._by);
 			Assert.Equal(new Guid("11111111-2222-3333-4444-555555555555"), target._pageGuid);
 			Assert.Null(target._secret);
+			Assert.Equal(new[] { "first", "second" }, target._stamps.Select(stamp => stamp._by));
 		}
 	}
 
@@ -139,6 +149,7 @@ namespace EPiServer.Migration.Tests
 			internal Stamp _stamp = new Stamp();
 			internal int _pageId = 12;
 			internal string _secret = "secret";
+			internal Stamp[] _stamps = { new Stamp { _by = "first" }, new Stamp { _by = "second" } };
 		}
 	}
 
@@ -156,6 +167,7 @@ namespace EPiServer.Migration.Tests
 			internal Stamp _stamp;
 			internal Guid _pageGuid;
 			internal string _secret;
+			internal Stamp[] _stamps;
 		}
 	}
 }

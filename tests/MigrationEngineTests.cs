@@ -91,6 +91,33 @@ namespace EPiServer.Migration.Tests
 		}
 
 		[Fact]
+		public void AfterResetTheNextMigrationStillRaisesStepEventsToTheProgramAndExtensions()
+		{
+			MigrationEngine.Reset();
+			StartableSites();
+			List<string> started = new List<string>();
+			ManualResetEvent failed = new ManualResetEvent(false);
+			StepActivityEventHandler onStart = delegate(object sender, StepActivityEventArgs e) { lock (started) started.Add(e.Message); };
+			MigrationErrorHandler onError = delegate { failed.Set(); };
+			MigrationEngine.MigrationStepActivityStart += onStart;
+			MigrationEngine.MigrationError += onError;
+			try
+			{
+				lock (RecordingExtension.Raised) RecordingExtension.Raised.Clear();
+				Assert.True(MigrationEngine.Start());
+
+				Assert.True(failed.WaitOne(TimeSpan.FromSeconds(20)));
+				Assert.Equal(new[] { RegSqlStep }, started);
+				lock (RecordingExtension.Raised) Assert.Equal(new[] { "BeforeMigration", RegSqlStep }, RecordingExtension.Raised);
+			}
+			finally
+			{
+				MigrationEngine.MigrationStepActivityStart -= onStart;
+				MigrationEngine.MigrationError -= onError;
+			}
+		}
+
+		[Fact]
 		public void StopDuringARunSavesAMigrationThatLoadReadsBack()
 		{
 			TestSites sites = StartableSites();

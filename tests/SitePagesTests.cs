@@ -115,6 +115,26 @@ namespace EPiServer.Migration.Tests
 		}
 
 		[Fact]
+		public void PropertiesWhoseTypeCannotBeChangedAreLoggedAndTheOthersStillConverted()
+		{
+			_site.Sql("INSERT INTO tblPageType VALUES (11, 'Report', '/Templates/Report.aspx'), (12, 'Memo', '/Templates/Memo.aspx');" +
+				"INSERT INTO tblPageDefinition VALUES (14, 11, 2, 'Summary'), (15, 12, 2, 'Summary'), (16, 12, 2, 'Abstract');" +
+				"CREATE TRIGGER SummaryLocked BEFORE UPDATE ON tblPageDefinition WHEN OLD.Name = 'Summary' BEGIN SELECT RAISE(ABORT, 'locked'); END");
+			try
+			{
+				XmlDocument report = _site.Poll(LinksPage, "props=14,15,16");
+
+				Assert.Equal("completed", Text(report, "status"));
+				Assert.Contains("Abstract on pagetype Memo", report.SelectNodes("/report/convertedProperties/converted").Cast<XmlNode>().Select(n => n.InnerText));
+				Assert.Contains("Failed to convert property Summary to XhtmlString", File.ReadAllText(Path.Combine(_site.Site, "MigrateLinksErrors.txt")));
+			}
+			finally
+			{
+				_site.Sql("DROP TRIGGER SummaryLocked");
+			}
+		}
+
+		[Fact]
 		public void RobotLinksBecomePageLinksOrPermanentLinksAndOneThatCannotBeReadIsLeftAndLogged()
 		{
 			_site.Sql("INSERT INTO tblPageDefinition VALUES (12, 1, 4, 'Link'), (13, 1, 3, 'Text');" +

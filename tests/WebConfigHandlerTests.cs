@@ -80,7 +80,7 @@ namespace EPiServer.Migration.Tests
 				"<mappings><map type='EPiServer.FileSystem.Mapping.SimpleMapping,EPiServer' fromPath='Old' toPath='/New/' />" +
 				"<map type='EPiServer.FileSystem.Mapping.PageDirectoryMapping,EPiServer' fromPath='/Pages' toPath='~/PageFiles/' /></mappings><handlers>" +
 				"<handler virtualName='Upload' virtualShare='false' pageDirectory='True' type='EPiServer.FileSystem.Handler.NativeFileSystem,EPiServer' />" +
-				"<handler virtualName='Docs' virtualShare='false' pageDirectory='False' type='EPiServer.FileSystem.Handler.VersioningFileSystem,EPiServer' />" +
+				"<handler virtualName='Docs' virtualShare='false' type='EPiServer.FileSystem.Handler.VersioningFileSystem,EPiServer' />" +
 				"<handler virtualName='Custom' virtualShare='false' pageDirectory='False' type='Other.FileSystem,Other' />" +
 				"<handler virtualName='Ignored' virtualShare='false' pageDirectory='False' type='Other.FileSystem,Other' /></handlers>");
 			WebConfigHandler handler = Handler(sites, Path.Combine(sites.Root, "vpp"));

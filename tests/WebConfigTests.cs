@@ -99,8 +99,8 @@ namespace EPiServer.Migration.Tests
 			WebConfig4 unknown = Source(new TestSites(string.Empty, "<handlers>" + Handler("Pages", "Other.FileSystem,Other", true, null) + "</handlers>"));
 			Assert.Contains("Could not determine type of file system for pageDirectory Pages. Supported types are NativeFileSystem and VersioningFileSystem.", unknown.ValidateFileSystem());
 
-			// The upload folder is a handler of its own: that handler becomes the page directory.
-			TestSites sites = new TestSites("<add key='EPsUploadDir' value='/Upload/' />", "<handlers>" + Handler("Upload", Native, false, null) + "</handlers>");
+			// The upload folder is a handler of its own, without the optional pageDirectory: that handler becomes the page directory.
+			TestSites sites = new TestSites("<add key='EPsUploadDir' value='/Upload/' />", "<handlers><handler virtualName='Upload' virtualShare='false' type='" + Native + "' /></handlers>");
 			WebConfig4 upload = Source(sites);
 			Assert.DoesNotContain("No UFS handler was set to handle page files. One must have pageDirectory=true", upload.ValidateFileSystem());
 			Assert.Equal("True", upload.FileSystems["Upload"].ConfigNode.Attributes["pageDirectory"].Value);

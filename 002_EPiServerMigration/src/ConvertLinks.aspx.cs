@@ -354,16 +354,19 @@ namespace EPiServer.Migration
                             updateCommand = OracleUpdate;
                             if(!string.IsNullOrEmpty(longString) && longString.Length > 4000)
                             {
-                                int index = longString.Length / 4000;
-
                                 //first add property name to use in update statement
                                 updateParamers.Add(!string.IsNullOrEmpty(xhtmlString) ? reader.GetName(updateParamers.Count) : reader.GetName(updateParamers.Count + 1));
 
                                 int j = 0;
-                                for (int k = 1; k <= index + 1; k++)
+                                for (int k = 1; j < longString.Length; k++)
                                 {
-                                    if(k != index + 1)
+                                    if (longString.Length - j > 4000)
+                                    {
                                         updateSting = longString.Substring(j, 4000);
+                                        //an escaped quote pair is not split: an odd run of quotes at the end gives its last quote to the next cycle
+                                        if ((updateSting.Length - updateSting.TrimEnd('\'').Length) % 2 == 1)
+                                            updateSting = updateSting.Substring(0, 3999);
+                                    }
                                     else
                                     {
                                         updateSting = longString.Substring(j, longString.Length - j);
@@ -382,7 +385,7 @@ namespace EPiServer.Migration
                                     //remove the last element when it is executed
                                     updateParamers.Remove(updateSting);
 
-                                    j = j + 4000;
+                                    j = j + updateSting.Length;
                                 }
                             }
                             else
@@ -692,9 +695,10 @@ namespace EPiServer.Migration
                     pageType.Type = xhtmlString;
                     pageType.Save();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    _currentProgress.FailedPropertyConversions.Add(pageType.Name, new List<PageProperty>());
+                    AddPropertyFailure(pageType.Name, "Failed to convert property {0} to XhtmlString", ex);
+                    _currentProgress.FailedPropertyConversions[pageType.Name] = new List<PageProperty>();
                     continue;
                 }
 

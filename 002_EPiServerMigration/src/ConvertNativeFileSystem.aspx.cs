@@ -98,7 +98,8 @@ namespace EPiServer.Migration
                 resultXml.WriteElementString("convertedPaths", progress.ConvertedPaths.ToString());
                 resultXml.WriteElementString("description", HttpUtility.HtmlEncode(progress.Description));
 				resultXml.WriteElementString("warnings", HttpUtility.HtmlEncode(Warnings));
-                if (!string.Equals(progress.Status, "inprogress"))
+                // "Initialized" means the worker has not saved its first status yet, so it still runs.
+                if (!string.Equals(progress.Status, "inprogress") && !string.Equals(progress.Status, "Initialized"))
                 {
                     FileInfo info = new FileInfo(_progressFilePath);
                     info.Delete();
@@ -168,9 +169,10 @@ namespace EPiServer.Migration
 						vFile.CheckOut();
 						using (Stream source = file.OpenRead())
 						{
-							Stream target = vFile.Open(FileMode.OpenOrCreate, FileAccess.ReadWrite);
-							StreamConsumer.CopyToEnd(source, target);							
-							target.Close();
+							using (Stream target = vFile.Open(FileMode.OpenOrCreate, FileAccess.ReadWrite))
+							{
+								StreamConsumer.CopyToEnd(source, target);
+							}
 						}
 						WriteMetadata(vFile);
 						if (vFile.IsCheckedOut)
@@ -244,7 +246,7 @@ namespace EPiServer.Migration
 						wasLoaded = true;
 					}
 				}
-				catch(SqlException)
+				catch(System.Data.Common.DbException)
 				{
 					Warnings = "Warning: Failed to load metadata for " + file.VirtualPath + ". If it had some metadata it is not converted\r\n";
 				}				

@@ -163,7 +163,7 @@ namespace EPiServer.Migration
 
         private string GetStringAfterUrl(string s)
         {
-            string prefix = "http://";
+            string prefix = s.StartsWith("https://") ? "https://" : "http://";
             if (s.StartsWith(prefix))
             {
                 string suffix = s.ToLower().Replace(prefix, "");
@@ -240,8 +240,8 @@ namespace EPiServer.Migration
          {
              if (node.Attributes[attributeName] == null)
              {
-                 // New attributes are created in the epi namespace.
-                 XmlAttribute attr = node.OwnerDocument.CreateAttribute(attributeName, _nsmgr.LookupNamespace("epi"));
+                 // New attributes are created in no namespace, as the configuration reads them.
+                 XmlAttribute attr = node.OwnerDocument.CreateAttribute(attributeName);
                  attr.Value = attributeValue;
                  node.Attributes.Append(attr);
              }

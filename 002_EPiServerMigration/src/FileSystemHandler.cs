@@ -149,6 +149,7 @@ namespace EPiServer.Migration
                 MigrationEngine.InternalStop();
                 MigrationEngine.CurrentContext.Log.Write(LogLevel.Warning, "Failed to convert versioning filesystem located at '{0}'. It is possible to continue existing migration. reason:{1}", sourceLocation, exc.Message);
                 Thread.Sleep(100);
+                return;
             }
             MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "You can now remove old versioning filesystem located at '{0}'", sourceLocation);
 		}
@@ -257,7 +258,7 @@ namespace EPiServer.Migration
                 var virtualName = node.Attributes["virtualName"].Value;
                 // A provider whose physicalPath already has an index entry is left untouched, so
                 // running this again adds no duplicates.
-                if (indexesNode.SelectSingleNode(string.Format("add[@filePath='{0}']", physicalPath)) == null)
+                if (indexesNode.SelectSingleNode(string.Format("add[@filePath=\"{0}\"]", physicalPath)) == null)
                 {
                     if (!absolutePathRegex.IsMatch(physicalPath))
                     {
@@ -344,21 +345,29 @@ namespace EPiServer.Migration
 
         private static void RestartService()
         {
-            ServiceController ctl = new ServiceController("EPiServerIndexingService");
-            // Stopping waits at most 10 seconds. Start is attempted anyway, and a failure is only
-            // logged.
-            if (ctl.Status == ServiceControllerStatus.Running)
+            using (ServiceController ctl = new ServiceController("EPiServerIndexingService"))
             {
-                ctl.Stop();
-                ctl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
-            }
-            try
-            {
-                ctl.Start();
-            }
-            catch (Exception exc)
-            {
-                MigrationEngine.CurrentContext.Log.Write(LogLevel.Warning, "Failed to start EPiServerIndexingService. Exception: {0}", exc.Message);
+                // Stopping waits at most 10 seconds. Start is attempted anyway, and a failure is
+                // only logged.
+                if (ctl.Status == ServiceControllerStatus.Running)
+                {
+                    ctl.Stop();
+                    try
+                    {
+                        ctl.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                    }
+                    catch (System.ServiceProcess.TimeoutException)
+                    {
+                    }
+                }
+                try
+                {
+                    ctl.Start();
+                }
+                catch (Exception exc)
+                {
+                    MigrationEngine.CurrentContext.Log.Write(LogLevel.Warning, "Failed to start EPiServerIndexingService. Exception: {0}", exc.Message);
+                }
             }
         }
         
@@ -463,7 +472,7 @@ namespace EPiServer.Migration
                 
                 // Get the repsonse without handling the response stream
                 // this will so the siteagent to stop immediately.
-                request.GetResponse();
+                request.GetResponse().Close();
 
         }
 	}

@@ -25,37 +25,46 @@ namespace EPiServer.Migration
         /// </summary>
         internal ItemReader(string connectionString)
         {
-            MigrationContext context = new MigrationContext();
-            if (context.ConfigurationHandler.SourceConfig.IsOracle)
+            try
             {
-                _connection = new System.Data.OracleClient.OracleConnection(connectionString);
-                _connection.Open();
-                DbCommand countCommand = _connection.CreateCommand();
-                countCommand.CommandTimeout = DataAccess.CreateInstance(EPiServer.Migration.MigrationEngine.ConfigurationHandler.SourceConfig).CommandTimeout;
-                countCommand.CommandType = CommandType.Text;
-                countCommand.CommandText = "SELECT COUNT(*) FROM tblItem";
-                // Oracle returns COUNT(*) as a decimal, so the result is parsed from text instead
-                // of cast to int.
-                _count = int.Parse(countCommand.ExecuteScalar().ToString());
-                countCommand.CommandText = "SELECT tblItem.pkID, tblItem.Name, tblSchemaTemp.SchemaId as schemaName, tblSchemaTemp.pkID as schemaId FROM tblItem INNER JOIN tblSchemaTemp ON tblSchemaTemp.pkID = tblItem.fkSchemaId";
+                MigrationContext context = new MigrationContext();
+                if (context.ConfigurationHandler.SourceConfig.IsOracle)
+                {
+                    _connection = new System.Data.OracleClient.OracleConnection(connectionString);
+                    _connection.Open();
+                    DbCommand countCommand = _connection.CreateCommand();
+                    countCommand.CommandTimeout = DataAccess.CreateInstance(EPiServer.Migration.MigrationEngine.ConfigurationHandler.SourceConfig).CommandTimeout;
+                    countCommand.CommandType = CommandType.Text;
+                    countCommand.CommandText = "SELECT COUNT(*) FROM tblItem";
+                    // Oracle returns COUNT(*) as a decimal, so the result is parsed from text instead
+                    // of cast to int.
+                    _count = int.Parse(countCommand.ExecuteScalar().ToString());
+                    countCommand.CommandText = "SELECT tblItem.pkID, tblItem.Name, tblSchemaTemp.SchemaId as schemaName, tblSchemaTemp.pkID as schemaId FROM tblItem INNER JOIN tblSchemaTemp ON tblSchemaTemp.pkID = tblItem.fkSchemaId";
                 
-                _reader = countCommand.ExecuteReader();
-            }else
+                    _reader = countCommand.ExecuteReader();
+                }else
+                {
+                     _connection = new SqlConnection(connectionString);
+                    _connection.Open();
+                    DbCommand countCommand = _connection.CreateCommand();
+
+                    countCommand.CommandTimeout = DataAccess.CreateInstance(EPiServer.Migration.MigrationEngine.ConfigurationHandler.SourceConfig).CommandTimeout;
+                    countCommand.CommandType = CommandType.Text;
+                    countCommand.CommandText = "SELECT COUNT(*) FROM tblItem";
+
+                    _count = (int)countCommand.ExecuteScalar();
+                    // NOLOCK reads without shared locks, so rows changed during the read may be seen
+                    // in a half-written state.
+                    countCommand.CommandText = "SELECT tblItem.pkID, tblItem.Name, tblSchemaTemp.SchemaId as schemaName, tblSchemaTemp.pkID as schemaId FROM tblItem WITH (NOLOCK) INNER JOIN tblSchemaTemp WITH (NOLOCK) ON tblSchemaTemp.pkID = tblItem.fkSchemaId";
+
+                    _reader = countCommand.ExecuteReader();
+                }
+            }
+            catch
             {
-                 _connection = new SqlConnection(connectionString);
-                _connection.Open();
-                DbCommand countCommand = _connection.CreateCommand();
-
-                countCommand.CommandTimeout = DataAccess.CreateInstance(EPiServer.Migration.MigrationEngine.ConfigurationHandler.SourceConfig).CommandTimeout;
-                countCommand.CommandType = CommandType.Text;
-                countCommand.CommandText = "SELECT COUNT(*) FROM tblItem";
-
-                _count = (int)countCommand.ExecuteScalar();
-                // NOLOCK reads without shared locks, so rows changed during the read may be seen
-                // in a half-written state.
-                countCommand.CommandText = "SELECT tblItem.pkID, tblItem.Name, tblSchemaTemp.SchemaId as schemaName, tblSchemaTemp.pkID as schemaId FROM tblItem WITH (NOLOCK) INNER JOIN tblSchemaTemp WITH (NOLOCK) ON tblSchemaTemp.pkID = tblItem.fkSchemaId";
-
-                _reader = countCommand.ExecuteReader();
+                // The connection opened above is closed before the error goes on to the caller.
+                Dispose();
+                throw;
             }
         }
 

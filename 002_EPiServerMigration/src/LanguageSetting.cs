@@ -84,9 +84,9 @@ namespace EPiServer.Migration
         {
             if (node.Attributes[attributeName] == null)
             {
-                // A new attribute is created in the epi namespace. An existing attribute is found
-                // by name only and just has its value overwritten.
-                XmlAttribute newAttribute = node.OwnerDocument.CreateAttribute(attributeName, _nsmgr.LookupNamespace("epi"));
+                // A new attribute is created in no namespace, as the configuration reads it. An
+                // existing attribute is found by name only and just has its value overwritten.
+                XmlAttribute newAttribute = node.OwnerDocument.CreateAttribute(attributeName);
                 newAttribute.Value = attributeValue;
                 node.Attributes.Append(newAttribute);
             }

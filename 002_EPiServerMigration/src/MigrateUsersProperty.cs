@@ -101,8 +101,8 @@ namespace EPiServer.Migration
             if (networkArgs.Cancel)
                 return;
 
-            // The switch uses the name a handler may have changed, but the default branch checks
-            // the original name against the declared properties.
+            // The switch, the declared-property check and the values use the name and value a
+            // handler may have changed.
             switch (networkArgs.PropertyName)
             {
                 case "UserGuiSettingToolbar":
@@ -113,18 +113,18 @@ namespace EPiServer.Migration
                     break;
                 case "EPSUBSCRIBE-INTERVAL":
                     if (typeofProfile == TypeOfProfile.SubscriptionProfile)
-                        GetSubscriptionInfo(profile).Interval = System.Convert.ToInt32(propertyValue.ToString());
+                        GetSubscriptionInfo(profile).Interval = System.Convert.ToInt32(networkArgs.PropertyValue.ToString());
                     break;
                 case "EPSUBSCRIBE-LASTMSG":
                     if (typeofProfile == TypeOfProfile.SubscriptionProfile)
                     { 
                         SubscriptionInfo subscriptionInfo = GetSubscriptionInfo(profile);
-                        subscriptionInfo.LastMessage = string.IsNullOrEmpty(propertyValue.ToString()) ? DateTime.MinValue : System.Convert.ToDateTime(propertyValue.ToString()); 
+                        subscriptionInfo.LastMessage = string.IsNullOrEmpty(networkArgs.PropertyValue.ToString()) ? DateTime.MinValue : System.Convert.ToDateTime(networkArgs.PropertyValue.ToString()); 
                     }
                     break;
                 case "EPSUBSCRIBE-LANGUAGE":
                     if (typeofProfile == TypeOfProfile.SubscriptionProfile)
-                        HandleSubscriptionLanguage(profile, System.Convert.ToInt32(userProperties["PageID"].ToString()), propertyValue.ToString());
+                        HandleSubscriptionLanguage(profile, System.Convert.ToInt32(userProperties["PageID"].ToString()), networkArgs.PropertyValue.ToString());
                     break;
                 case "FileManagerFavorites":
                     // The favorites path list is stored as one string separated by '|'.
@@ -160,26 +160,26 @@ namespace EPiServer.Migration
                     GetTheEditTreeSetting(profile).SettingsEnabled = Convert.ToBoolean(userProperties["dt_bool"]);
                     break;
                 case "Title":
-                    profile.Title = propertyValue.ToString();
+                    profile.Title = networkArgs.PropertyValue.ToString();
                     break;
                 case "Company":
-                    profile.Company = propertyValue.ToString();
+                    profile.Company = networkArgs.PropertyValue.ToString();
                     break;
                 case "Language":
-                    if (propertyValue != null && !string.IsNullOrEmpty(propertyValue.ToString()))
-                        profile.Language = propertyValue.ToString().Trim();
+                    if (networkArgs.PropertyValue != null && !string.IsNullOrEmpty(networkArgs.PropertyValue.ToString()))
+                        profile.Language = networkArgs.PropertyValue.ToString().Trim();
                     break;
                 case "FirstName":
-                    profile.FirstName = propertyValue.ToString();
+                    profile.FirstName = networkArgs.PropertyValue.ToString();
                     break;
                 case "LastName":
-                    profile.LastName = propertyValue.ToString();
+                    profile.LastName = networkArgs.PropertyValue.ToString();
                     break;
                 case "Email":
-                    profile.Email = propertyValue.ToString();
+                    profile.Email = networkArgs.PropertyValue.ToString();
                     break;
                 default:
-                    if (_profilePropertiesInfo.ContainsKey(propertyName))
+                    if (_profilePropertiesInfo.ContainsKey(networkArgs.PropertyName))
                         profile.SetPropertyValue(networkArgs.PropertyName, networkArgs.PropertyValue);
                     break;
             }
@@ -294,9 +294,8 @@ namespace EPiServer.Migration
                 for (int i = 0; i < cntProfiles; i++)
                 {
                     DataRow userPeroperties = DsProfile.Tables[0].Rows[i];
-                    // When a row yields nothing, null is returned and the next row starts a fresh
-                    // profile. The properties already set on the earlier profile are then never
-                    // saved.
+                    // A row that yields nothing keeps the current profile, so the properties
+                    // already set on it are still saved.
                     profile = CreateUserProperies(userPeroperties, profile);
                 }
 
@@ -334,7 +333,7 @@ namespace EPiServer.Migration
                 }
             }
 
-            return null;
+            return current;
         }
 
         /// <summary>
@@ -460,8 +459,9 @@ namespace EPiServer.Migration
         private EPiServerProfile CreateUserSubscriptionInfo(DataRow userPeroperties, EPiServerProfile current)
         {
             bool isNeedToSave = false;
-            // Unlike the profile rows, names are compared here without removing the domain part.
-            if (current != null && userPeroperties["UserName"].ToString() != current.UserName)
+            // As with the profile rows, names are compared after the domain part is handled.
+            string userName = HandleUserNameFormat(userPeroperties["UserName"].ToString());
+            if (current != null && userName != current.UserName)
             {
                 current.Save();
                 isNeedToSave = true;
@@ -470,11 +470,10 @@ namespace EPiServer.Migration
 
             if (isNeedToSave || current == null)
             {
-                string userName = userPeroperties["UserName"].ToString();
                 current = new EPiServerProfile(ProfileBase.Create(userName, true));
             }
 
-            if (userPeroperties["UserName"].ToString() == current.UserName)
+            if (userName == current.UserName)
             {
                 string propertyName = userPeroperties["PropertyName"].ToString();
                 string value = FindSubscriptionProperty(userPeroperties, propertyName);

@@ -136,13 +136,13 @@ namespace EPiServer.Migration
                         MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, namespaceString + "-----" + clsName + "-------------" + _baseType[Convert.ToInt32(row[(int)columns.Property])]);
 
                     string generatedFile = string.Format("{0}{1}",row[(int)columns.TypeName].ToString(), row[(int)columns.AssemblyName].ToString());
-                    // Generates a type once per type name plus assembly pair. A repeat keeps the
-                    // raw TypeName column value as assemblyName in its SQL.
+                    // Generates a type once per type name plus assembly pair. A repeat uses the
+                    // full type name generated for the first row in its SQL.
                     if (sqls[generatedFile] == null)
                     {
-                        sqls.Add(generatedFile, 0);
-                        assemblyName = GenerateCustomPropertyAssembly(row[(int)columns.AssemblyName].ToString(), namespaceString, clsName, _baseType[Convert.ToInt32(row[(int)columns.Property])]);
+                        sqls.Add(generatedFile, GenerateCustomPropertyAssembly(row[(int)columns.AssemblyName].ToString(), namespaceString, clsName, _baseType[Convert.ToInt32(row[(int)columns.Property])]));
                     }
+                    assemblyName = (string)sqls[generatedFile];
 
                     sqlUpdate += string.Format(_access.UpdatePropertiesStatement, name, assemblyName, _outputAssembly, typeId);
                 }
@@ -248,7 +248,7 @@ namespace EPiServer.Migration
             {
                 MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, string.Format("Source {0} built into {1} successfully.\r\n", filename, cr.PathToAssembly));
             }
-            if (cr.Errors.Count > 0) return false;
+            if (cr.Errors.HasErrors) return false;
             else return true;
         }
 

@@ -96,8 +96,8 @@ namespace EPiServer.Migration
 			_workflowRuntime.WorkflowCompleted+=WorkflowCompleted;
 			_workflowRuntime.WorkflowAborted+=WorkflowAborted;
 
-			// Step events are hooked only to this first context, so a context rebuilt after Reset
-			// no longer forwards step events to the engine's public events.
+			// Step events are hooked to this first context here; Start hooks a context rebuilt after
+			// Reset the same way.
 			_currentContext.Events.StepActivityStart += StepActivityStart;
 			_currentContext.Events.StepActivityCompleted += StepActivityCompleted;
 			_currentContext.Events.StepActivityNotify += StepActivityNotify;
@@ -235,8 +235,8 @@ namespace EPiServer.Migration
 		/// </summary>
 		private static void LoadExtensions()
 		{
-			// Extensions load once per process; Reset does not clear the flag, so after Reset they
-			// are not initialised with the new context.
+			// Extensions load once per migration; Reset clears the flag, so after Reset they are
+			// initialised with the new context.
 			if (!_extensionsLoaded)
 			{
 				System.Configuration.Configuration appConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
@@ -277,15 +277,20 @@ namespace EPiServer.Migration
 			try
 			{
 				if (_currentContext == null)
+				{
 					_currentContext = new MigrationContext();
+					_currentContext.Events.StepActivityStart += StepActivityStart;
+					_currentContext.Events.StepActivityCompleted += StepActivityCompleted;
+					_currentContext.Events.StepActivityNotify += StepActivityNotify;
+				}
 
 
 				LoadExtensions();
 					
 
 
-				// The state is set to Running before the workflow is created, so a validation
-				// failure below returns false while the state stays Running.
+				// The state is set to Running before the workflow is created; a validation
+				// failure below returns false and puts the engine in Error.
 				State = MigrationState.Running;
 
 				if (_workflow == null)
@@ -305,6 +310,7 @@ namespace EPiServer.Migration
 						_log.Write(LogLevel.Error, "Start failed: Workflow validation failed");
 						foreach (System.Workflow.ComponentModel.Compiler.ValidationError error in wfValidationException.Errors)
 							_log.Write(LogLevel.Error, error.ErrorText);
+						_state = MigrationState.Error;
 						return false;
 					}
 				}
@@ -425,8 +431,9 @@ namespace EPiServer.Migration
 		/// </summary>
 		public static void Reset()
 		{
-			// The workflow runtime, its services and the extensions flag survive Reset; only
-			// per-migration state is cleared.
+			// The workflow runtime and its services survive Reset; only per-migration state,
+			// the extensions flag among it, is cleared.
+			_extensionsLoaded = false;
 			_workflow = null;
 			_configHandler = null;
 			_currentContext = null;

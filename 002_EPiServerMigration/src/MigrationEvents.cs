@@ -174,10 +174,9 @@ namespace EPiServer.Migration
 				// Handled; later subscribers are then never called.
 				foreach (Delegate handler in MigrateCustomFileSystem.GetInvocationList())
 				{
-					// The sender argument is always null here, whatever sender the caller passed
-					// in. DynamicInvoke runs by reflection, so an exception thrown by a handler
-					// arrives wrapped in a TargetInvocationException.
-					handler.DynamicInvoke(new object[] { null, e });
+					// Each handler gets the caller's sender. DynamicInvoke runs by reflection, so an
+					// exception thrown by a handler arrives wrapped in a TargetInvocationException.
+					handler.DynamicInvoke(new object[] { sender, e });
 					// Handled is read after every call, so a handler that sets it to true ends the
 					// search. If a previous call left it true on the same args object, the first
 					// handler invoked returns true at once.

@@ -235,11 +235,11 @@ namespace EPiServer.Migration
         private void MigrateProfiling(object sender, EventArgs e)
         {
             MigrationEngine.CurrentContext.Events.Fire_ActivityStepStart(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Start Migrating Profiling"));
-            // When the profile manager is disabled, the step returns before firing the completed
-            // event, so a start event is left without its matching completed event.
+            // When the profile manager is disabled, the step fires its completed event and returns.
             if (!System.Web.Profile.ProfileManager.Enabled)
             {
                 MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Profile Manager is NOT Enabled");
+                MigrationEngine.CurrentContext.Events.Fire_ActivityStepCompleted(this, new StepActivityEventArgs(MigrationEngine.CurrentContext, "Completed Migration of Profiling"));
                 return;
             }
 
@@ -431,20 +431,19 @@ namespace EPiServer.Migration
             RequestStatus status = RequestStatus.inprogress;
             do
             {
-                // On stop, the target page is told to stop, but the status set here is overwritten
-                // by the request on the next line, so the loop ends only once the site reports
-                // "stopped" or the request fails.
+                // On stop, the target page is told to stop and the loop ends with a failed status.
                 if (MigrationEngine.CurrentContext.State == MigrationState.Stopping)
                 {
                     StopConvertLinks();
                     status = RequestStatus.failed;
                 }
-                status = MakeConvertLinksRequest();
+                else
+                    status = MakeConvertLinksRequest();
 
                 if (status == RequestStatus.inprogress)
                 {
                     // Waits 30 seconds between polls of the target site; the loop ends only on a
-                    // "completed" or "stopped" report, or on a web error, so a site that keeps
+                    // "completed" or "stopped" report, a web error or a stop, so a site that keeps
                     // answering with any other status is polled without limit.
                     Thread.Sleep(30000);
                 }
@@ -571,9 +570,8 @@ namespace EPiServer.Migration
 
             // Get the response to the HttpWebRequest.
             request.UserAgent = "Mozilla/4.0 (compatible; MSIE 5.5; Windows NT 4.0)";
-            // The response is requested only to deliver the stop request, and its content is not
-            // read.
-            request.GetResponse();
+            // The response is requested only to deliver the stop request; it is closed unread.
+            request.GetResponse().Close();
         }
         /// <summary>
         /// Reports the property conversion status.

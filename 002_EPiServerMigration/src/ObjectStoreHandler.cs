@@ -604,10 +604,13 @@ namespace EPiServer.Migration
 					}
 					finally
 					{
-						session.Close();
+						if (session != null)
+							session.Close();
 					}
 				}
 			}
+
+			AppDomain.Unload(siteDomain);
 
 			_users = new Dictionary<int, string>();
 			_pages = new Dictionary<int, Guid>();
@@ -805,25 +808,33 @@ namespace EPiServer.Migration
 			return list.ToArray();
 		}
 
-		private static void UpgradeArray(Array array, MigrationContext ctx)
+		/// <summary>
+		/// Converts a source array into a new array of arrayType, element by element, nested arrays
+		/// included.
+		/// </summary>
+		private static Array UpgradeArray(Array array, Type arrayType, MigrationContext ctx)
 		{
 			if (array == null)
-				return;
+				return null;
 
+			Array upgraded = Array.CreateInstance(arrayType.GetElementType(), array.Length);
+			int i = 0;
 			object target;
 			foreach (object o in array)
 			{
 				target = null;
 				if (!o.GetType().IsArray)
 				{
-					target = Activator.CreateInstance(o.GetType());
+					target = Activator.CreateInstance(arrayType.GetElementType());
 					CopyFields(o, target, ctx);
 				}
 				else
 				{
-					UpgradeArray(GetField<Array>(o.GetType().Name, target), ctx);
+					target = UpgradeArray((Array)o, arrayType.GetElementType(), ctx);
 				}
+				upgraded.SetValue(target, i++);
 			}
+			return upgraded;
 		}
 
 		private static TItem UpgradeItem<TItem>(ItemFields itemFields, ISession session, MigrationContext ctx) where TItem : IItem
@@ -996,7 +1007,8 @@ namespace EPiServer.Migration
 					else if (IsEPiServerType(targetFieldInfo.FieldType))
 					{
 						// A non-array field from an EPiServer assembly gets a new target instance
-						// filled recursively. Assigning the old object would keep the legacy type.
+						// filled recursively, an array field a new array of such instances.
+						// Assigning the old object would keep the legacy type.
 						if (!targetFieldInfo.FieldType.IsArray)
 						{
 							object targetFieldInstance = Activator.CreateInstance(targetFieldInfo.FieldType);
@@ -1005,7 +1017,7 @@ namespace EPiServer.Migration
 						}
 						else
 						{
-							UpgradeArray(GetField<Array>(targetFieldInfo.Name, target), ctx);
+							targetFieldInfo.SetValue(target, UpgradeArray((Array)oldInstance, targetFieldInfo.FieldType, ctx));
 						}
 					}
 					else

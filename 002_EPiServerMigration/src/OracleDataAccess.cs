@@ -166,10 +166,13 @@ namespace EPiServer.Migration
 				{
 					// SELECT INTO raises NO_DATA_FOUND when no ORA_ASPNET_USERS table is visible,
 					// so the exception from this block is what signals a missing membership
-					// schema. The trailing "/" line lets the statement run through ExecuteSqlFile.
-					string str = "DECLARE  vTableName VARCHAR2(36); BEGIN SELECT AAT.table_name     into vTableName FROM ALL_ALL_TABLES AAT WHERE AAT.table_name = 'ORA_ASPNET_USERS'; END;\r\n/";
-					Stream sqlFile = new MemoryStream(Encoding.Default.GetBytes(str));
-					ExecuteSqlFile(new StreamReader(sqlFile));
+					// schema. It runs on the database being validated.
+					string str = "DECLARE  vTableName VARCHAR2(36); BEGIN SELECT AAT.table_name     into vTableName FROM ALL_ALL_TABLES AAT WHERE AAT.table_name = 'ORA_ASPNET_USERS'; END;";
+					using (OracleConnection con = new OracleConnection(connectionString))
+					{
+						con.Open();
+						new OracleCommand(str, con).ExecuteNonQuery();
+					}
 				}
 				catch (Exception ex)
 				{
@@ -386,9 +389,8 @@ namespace EPiServer.Migration
 
 		public override void UpdateLanguageIds(string sqlupdate)
 		{
-			// Any error inside the block is swallowed, so a failed language update raises nothing
-			// to the caller.
-			string update = " BEGIN " + sqlupdate + " COMMIT;  EXCEPTION WHEN OTHERS THEN NULL; END;\r\n/";
+			// An error inside the block rolls the updates back and is raised to the caller.
+			string update = " BEGIN " + sqlupdate + " COMMIT;  EXCEPTION WHEN OTHERS THEN ROLLBACK; RAISE; END;\r\n/";
 			Stream sqlUpdateFile = new MemoryStream(Encoding.Default.GetBytes(update));
 			ExecuteSqlFile(new StreamReader(sqlUpdateFile));
 		}
@@ -520,11 +522,16 @@ namespace EPiServer.Migration
 				OracleDataAdapter dataAdapter = new OracleDataAdapter(cmdCreateTable);
 
 				DataSet resultSet = new DataSet();
-				dataAdapter.Fill(resultSet);
-
-				//Drop the table
-				cmdCreateTable.CommandText = "DROP TABLE TempUserGroup";
-				cmdCreateTable.ExecuteNonQuery();
+				try
+				{
+					dataAdapter.Fill(resultSet);
+				}
+				finally
+				{
+					//Drop the table
+					cmdCreateTable.CommandText = "DROP TABLE TempUserGroup";
+					cmdCreateTable.ExecuteNonQuery();
+				}
 
 				return resultSet;
 			}

@@ -81,14 +81,23 @@ namespace EPiServer.Migration
         {
             get
             {
-                ServiceController controller = new ServiceController("w3svc");
-                if (controller.Status != ServiceControllerStatus.Running)
+                using (ServiceController controller = new ServiceController("w3svc"))
                 {
-                    controller.Start();
-                    controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
-                }
+                    if (controller.Status != ServiceControllerStatus.Running)
+                    {
+                        controller.Start();
+                        try
+                        {
+                            controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(10));
+                        }
+                        catch (System.ServiceProcess.TimeoutException)
+                        {
+                        }
+                    }
 
-                return (controller.Status == ServiceControllerStatus.Running);
+                    // A service still starting after the wait answers false.
+                    return (controller.Status == ServiceControllerStatus.Running);
+                }
             }
         }
 

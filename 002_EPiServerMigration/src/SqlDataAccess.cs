@@ -137,15 +137,17 @@ namespace EPiServer.Migration
                     bool skipHeaders = placeHolderRegex == null || placeHolderHandler == null;
 
 					// Lines are collected until a line equal to "GO" (any case) or the end of the
-					// stream; the "GO" line itself is never sent. The line read when EndOfStream
-					// turns true is dropped, so every script must end with a GO line or its last
-					// line is lost.
-					for (string stmt = skipHeaders ? sqlStatements.ReadLine() : placeHolderRegex.Replace(sqlStatements.ReadLine(), placeHolderHandler);
+					// stream; the "GO" line itself is never sent. The last line of a script that
+					// does not end with a GO line belongs to the last batch.
+					string stmt;
+					for (stmt = skipHeaders ? sqlStatements.ReadLine() : placeHolderRegex.Replace(sqlStatements.ReadLine(), placeHolderHandler);
 						!sqlStatements.EndOfStream && !string.Equals("GO", stmt, StringComparison.OrdinalIgnoreCase);
 						stmt = skipHeaders ? sqlStatements.ReadLine() : placeHolderRegex.Replace(sqlStatements.ReadLine(), placeHolderHandler))
 					{
 						query.Append(stmt).Append("\r\n");
 					}
+					if (sqlStatements.EndOfStream && !string.Equals("GO", stmt, StringComparison.OrdinalIgnoreCase))
+						query.Append(stmt).Append("\r\n");
 					cmd.CommandText = query.ToString();
 					// Consecutive GO lines give an empty batch, which is skipped instead of being
 					// sent to the server.
@@ -171,13 +173,16 @@ namespace EPiServer.Migration
 					StringBuilder query = new StringBuilder();
 					// Unlike the non-DataSet variant, the GO match here is case-sensitive, and
 					// placeholders are replaced with the shared PlaceHolder regex instead of a
-					// caller-supplied one.
-					for (string stmt = placeHolderHandler != null ? PlaceHolder.Replace(sqlStatements.ReadLine(), placeHolderHandler) : sqlStatements.ReadLine();
+					// caller-supplied one. A last line that is not GO belongs to the last batch.
+					string stmt;
+					for (stmt = placeHolderHandler != null ? PlaceHolder.Replace(sqlStatements.ReadLine(), placeHolderHandler) : sqlStatements.ReadLine();
 						!sqlStatements.EndOfStream && !string.Equals("GO", stmt, StringComparison.Ordinal);
 						stmt = placeHolderHandler != null ? PlaceHolder.Replace(sqlStatements.ReadLine(), placeHolderHandler) : sqlStatements.ReadLine())
 					{
 						query.Append(stmt).Append("\r\n");
 					}
+					if (sqlStatements.EndOfStream && !string.Equals("GO", stmt, StringComparison.Ordinal))
+						query.Append(stmt).Append("\r\n");
 					cmd.CommandText = query.ToString();
 					// Every batch is filled into the same DataSet, so each result set becomes
 					// another table; an empty batch is still sent.

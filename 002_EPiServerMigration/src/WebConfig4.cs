@@ -42,9 +42,9 @@ namespace EPiServer.Migration
 			foreach (XmlNode ufsNode in ufsNodes)
 			{
 				string vName = ufsNode.Attributes["virtualName"].Value;
-				// bool.Parse accepts only "True" or "False" in any case. A missing attribute
-				// throws a NullReferenceException and any other value throws a FormatException.
-				bool isPageFolder = bool.Parse(ufsNode.Attributes["pageDirectory"].Value);
+				// bool.Parse accepts only "True" or "False" in any case, and any other value throws
+				// a FormatException. A missing attribute counts as false.
+				bool isPageFolder = ufsNode.Attributes["pageDirectory"] != null && bool.Parse(ufsNode.Attributes["pageDirectory"].Value);
 				if (isPageFolder) 
 					hasPageDirectory = true;
 				// uploadDir is trimmed by TrimVirtualName while vName is compared as it stands in
@@ -97,7 +97,7 @@ namespace EPiServer.Migration
 				// marked as the page directory instead of an error being raised. The lookup relies
 				// on MapUFS having stored it under its virtualName.
 				if (uploadIsMapped)
-					_fileMappings[uploadDir].ConfigNode.Attributes["pageDirectory"].Value = "True";
+					((XmlElement)_fileMappings[uploadDir].ConfigNode).SetAttribute("pageDirectory", "True");
 				else
 					errors.Add("No UFS handler was set to handle page files. One must have pageDirectory=true"); ;
 			}

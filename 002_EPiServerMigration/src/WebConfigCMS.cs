@@ -94,12 +94,18 @@ namespace EPiServer.Migration
 			ads.ApplicationBase = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			ads.PrivateBinPath = "bin";
 			AppDomain testDomain = AppDomain.CreateDomain("testDomain", null, ads);
-			var objHandle = testDomain.CreateInstance("EPiServer.MigrationEngine", "EPiServer.Migration.VerifyAssemblies");
-			var verifyAssemblies = objHandle.Unwrap() as VerifyAssemblies;
-			var result = verifyAssemblies.LoadAssemblyFromPath(Path.Combine(SiteLocation + "\\", "bin\\episerver.dll"), 5, 2, 375, 7);
-			if (!string.IsNullOrEmpty(result))
-				errors.Add(result);
-			AppDomain.Unload(testDomain);
+			try
+			{
+				var objHandle = testDomain.CreateInstance("EPiServer.MigrationEngine", "EPiServer.Migration.VerifyAssemblies");
+				var verifyAssemblies = objHandle.Unwrap() as VerifyAssemblies;
+				var result = verifyAssemblies.LoadAssemblyFromPath(Path.Combine(SiteLocation + "\\", "bin\\episerver.dll"), 5, 2, 375, 7);
+				if (!string.IsNullOrEmpty(result))
+					errors.Add(result);
+			}
+			finally
+			{
+				AppDomain.Unload(testDomain);
+			}
 			return errors;
 		}
 

@@ -142,9 +142,9 @@ namespace EPiServer.Migration
         public string GetPhysicalPath(FileSystemMapping fileSystemMapping)
         {
         	string proposedPath;
-			// This is a plain string prefix test against the source site folder, so a sibling
-			// folder whose name merely starts with the same text also counts as below the site.
-			if (fileSystemMapping.PhysicalRoot.StartsWith(Path.GetDirectoryName(SourceConfig.Location), StringComparison.OrdinalIgnoreCase))
+			// A prefix test against the source site folder ending in a separator, so a sibling
+			// folder whose name merely starts with the same text does not count as below the site.
+			if ((fileSystemMapping.PhysicalRoot + Path.DirectorySeparatorChar).StartsWith(Path.GetDirectoryName(SourceConfig.Location) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         	{
         		// filesystem is below the source site folder, use the same structure in the target site folder
 				proposedPath = Path.Combine(TargetConfig.PhysicalVppRoot, fileSystemMapping.ConfigNode.Attributes["virtualName"].Value);
@@ -286,9 +286,8 @@ namespace EPiServer.Migration
 		private void CreateVppConfiguration(FileSystemMapping fileSystemMapping, bool versioning)
 		{
 			bool isPageDirectory = false;
-			// A missing or unparsable pageDirectory value leaves isPageDirectory false. A missing
-			// attribute throws when its Value is read.
-			Boolean.TryParse(fileSystemMapping.ConfigNode.Attributes["pageDirectory"].Value, out isPageDirectory);
+			// A missing or unparsable pageDirectory value leaves isPageDirectory false.
+			Boolean.TryParse(fileSystemMapping.ConfigNode.Attributes["pageDirectory"]?.Value, out isPageDirectory);
 			var virtualName = fileSystemMapping.ConfigNode.Attributes["virtualName"].Value;
 
 			//Write new vpp config in target web.config

@@ -125,12 +125,11 @@ namespace EPiServer.Migration.TemplateFiles
             {
                 return;
             }
-            Stream missingTemplateStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("EPiServer.Migration.TemplateFiles.MissingTemplate.aspx");
+            using (Stream missingTemplateStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("EPiServer.Migration.TemplateFiles.MissingTemplate.aspx"))
             using (Stream destinationStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
             {
                 StreamConsumer.CopyToEnd(missingTemplateStream, destinationStream);
             }
-            missingTemplateStream.Close();
         }
 
         /// <summary>
