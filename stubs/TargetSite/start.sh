@@ -4,7 +4,7 @@
 # site folder as SiteRequestSupport.DeployPages does (ConvertX.aspx and ConvertX.aspx.cs beside web.config), runs the host.
 set -e
 site=$(cd "$(dirname "$0")" && pwd)
-src="$site/../../002_EPiServerMigration/src"
+src="$site/../../EPiServer.MigrationEngine"
 port=${1:-8090}
 for project in EPiServer SiteHost; do
 	dotnet build "$site/../$project/$project.csproj" -nologo -v q -o "$site/bin" >/dev/null
