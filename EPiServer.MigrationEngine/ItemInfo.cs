@@ -1,8 +1,5 @@
 using System;
 
-using ObjC2 = EPiServer.Migration.ObjectStore462;
-using SIO = System.IO;
-
 namespace EPiServer.Migration
 {
     /// <summary>
@@ -16,7 +13,7 @@ namespace EPiServer.Migration
         object _id;
         private string _schemaName;
         int _schemaId;
-        private ObjC2.Context _context462;
+        private ObjectStore462.Context _context462;
 
         public ItemInfo(string name, object id, string schemaName, int schemaId)
         {
@@ -50,7 +47,7 @@ namespace EPiServer.Migration
         /// Write-only. It must be set before GetItemFields is called, or that call fails with a
         /// null reference.
         /// </summary>
-        internal ObjC2.Context Context462
+        internal ObjectStore462.Context Context462
         {
             set
             {

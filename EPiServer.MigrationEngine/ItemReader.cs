@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
-using SIO = System.IO;
 using System.Data.OracleClient;
 
 namespace EPiServer.Migration
@@ -32,32 +31,32 @@ namespace EPiServer.Migration
                 {
                     _connection = new System.Data.OracleClient.OracleConnection(connectionString);
                     _connection.Open();
-                    DbCommand countCommand = _connection.CreateCommand();
-                    countCommand.CommandTimeout = DataAccess.CreateInstance(EPiServer.Migration.MigrationEngine.ConfigurationHandler.SourceConfig).CommandTimeout;
-                    countCommand.CommandType = CommandType.Text;
-                    countCommand.CommandText = "SELECT COUNT(*) FROM tblItem";
+                    DbCommand command = _connection.CreateCommand();
+                    command.CommandTimeout = DataAccess.CreateInstance(EPiServer.Migration.MigrationEngine.ConfigurationHandler.SourceConfig).CommandTimeout;
+                    command.CommandType = CommandType.Text;
+                    command.CommandText = "SELECT COUNT(*) FROM tblItem";
                     // Oracle returns COUNT(*) as a decimal, so the result is parsed from text instead
                     // of cast to int.
-                    _count = int.Parse(countCommand.ExecuteScalar().ToString());
-                    countCommand.CommandText = "SELECT tblItem.pkID, tblItem.Name, tblSchemaTemp.SchemaId as schemaName, tblSchemaTemp.pkID as schemaId FROM tblItem INNER JOIN tblSchemaTemp ON tblSchemaTemp.pkID = tblItem.fkSchemaId";
+                    _count = int.Parse(command.ExecuteScalar().ToString());
+                    command.CommandText = "SELECT tblItem.pkID, tblItem.Name, tblSchemaTemp.SchemaId as schemaName, tblSchemaTemp.pkID as schemaId FROM tblItem INNER JOIN tblSchemaTemp ON tblSchemaTemp.pkID = tblItem.fkSchemaId";
                 
-                    _reader = countCommand.ExecuteReader();
+                    _reader = command.ExecuteReader();
                 }else
                 {
                      _connection = new SqlConnection(connectionString);
                     _connection.Open();
-                    DbCommand countCommand = _connection.CreateCommand();
+                    DbCommand command = _connection.CreateCommand();
 
-                    countCommand.CommandTimeout = DataAccess.CreateInstance(EPiServer.Migration.MigrationEngine.ConfigurationHandler.SourceConfig).CommandTimeout;
-                    countCommand.CommandType = CommandType.Text;
-                    countCommand.CommandText = "SELECT COUNT(*) FROM tblItem";
+                    command.CommandTimeout = DataAccess.CreateInstance(EPiServer.Migration.MigrationEngine.ConfigurationHandler.SourceConfig).CommandTimeout;
+                    command.CommandType = CommandType.Text;
+                    command.CommandText = "SELECT COUNT(*) FROM tblItem";
 
-                    _count = (int)countCommand.ExecuteScalar();
+                    _count = (int)command.ExecuteScalar();
                     // NOLOCK reads without shared locks, so rows changed during the read may be seen
                     // in a half-written state.
-                    countCommand.CommandText = "SELECT tblItem.pkID, tblItem.Name, tblSchemaTemp.SchemaId as schemaName, tblSchemaTemp.pkID as schemaId FROM tblItem WITH (NOLOCK) INNER JOIN tblSchemaTemp WITH (NOLOCK) ON tblSchemaTemp.pkID = tblItem.fkSchemaId";
+                    command.CommandText = "SELECT tblItem.pkID, tblItem.Name, tblSchemaTemp.SchemaId as schemaName, tblSchemaTemp.pkID as schemaId FROM tblItem WITH (NOLOCK) INNER JOIN tblSchemaTemp WITH (NOLOCK) ON tblSchemaTemp.pkID = tblItem.fkSchemaId";
 
-                    _reader = countCommand.ExecuteReader();
+                    _reader = command.ExecuteReader();
                 }
             }
             catch

@@ -83,7 +83,7 @@ namespace EPiServer.Migration
 			ReadPageMap();
 
 			// Indexes are dropped and a temporary copy of the schema table is created before the
-			// loop, and DropSchemas at 120 runs only after that. The temporary copy is removed at
+			// loop, and DropSchemas runs only after that. The temporary copy is removed at
 			// the end of Update, after every item has been processed.
 			DropIndexes();
 			CopyTblSchema();
@@ -123,7 +123,7 @@ namespace EPiServer.Migration
 
 			// wire up delegates that handles migration of instances for field names that doesn't follow
 			// default convention that object store type name equals EPiServer namespace or such.
-			MigratingInstance += Program_MigratingInstance;
+			MigratingInstance += MigratePageReference;
 			MigratingInstance += MigrateXFormDataPageId;
 
 			//read everything in object store (!), covert and save into media source
@@ -154,7 +154,7 @@ namespace EPiServer.Migration
 							if (completed++%100 == 0)
 							{
 								ctx.Log.Write(LogLevel.Information, "{0} % completed, {1}({2})",
-								              Math.Round((double) completed/(double) total*100, 2, MidpointRounding.ToEven),
+								              Math.Round((double) completed/total*100, 2, MidpointRounding.ToEven),
 								              completed, total);
 							}
 
@@ -209,7 +209,7 @@ namespace EPiServer.Migration
 
 									#region DefaultRevision
 
-									object defaultRevision = ((Dictionary<string, object>) fileItem.Fields)["_defaultRevision"];
+									object defaultRevision = fileItem.Fields["_defaultRevision"];
 
 									if (defaultRevision != null)
 									{
@@ -223,13 +223,13 @@ namespace EPiServer.Migration
 
 									#region CheckedoutRevision
 
-									object checkoutRevision = ((Dictionary<string, object>) fileItem.Fields)["_checkedoutRevision"];
-									if (checkoutRevision != null)
+									object checkedoutRevision = fileItem.Fields["_checkedoutRevision"];
+									if (checkedoutRevision != null)
 									{
-										EPiServer.Web.Hosting.Versioning.Store.FileRevision checkedoutRevision =
+										EPiServer.Web.Hosting.Versioning.Store.FileRevision newCheckedoutRevision =
 											CreateInstance<EPiServer.Web.Hosting.Versioning.Store.FileRevision>();
-										CopyFields(checkoutRevision, checkedoutRevision, ctx);
-										newFileItem.CheckedoutRevision = checkedoutRevision;
+										CopyFields(checkedoutRevision, newCheckedoutRevision, ctx);
+										newFileItem.CheckedoutRevision = newCheckedoutRevision;
 									}
 
 									#endregion
@@ -283,13 +283,13 @@ namespace EPiServer.Migration
 									// The id, creator and changer are set by hand because they are
 									// not in the copy list. The SIDs are turned into user names,
 									// and an unknown SID falls back to its number as text.
-									newXForm.Id = (Guid)((Dictionary<string, object>)xForm.Fields)["_id"];
+									newXForm.Id = (Guid)xForm.Fields["_id"];
 
-									newXForm.CreatedBy = GetUserNameFromSid((int)((Dictionary<string, object>)xForm.Fields)["_createdBy"]);
-									newXForm.ChangedBy = GetUserNameFromSid((int)((Dictionary<string, object>)xForm.Fields)["_changedBy"]);
+									newXForm.CreatedBy = GetUserNameFromSid((int)xForm.Fields["_createdBy"]);
+									newXForm.ChangedBy = GetUserNameFromSid((int)xForm.Fields["_changedBy"]);
 
 									newXForm.Document = new SerializableXmlDocument();
-									object xml = ((Dictionary<string, object>) xForm.Fields)["_document"];
+									object xml = xForm.Fields["_document"];
 									if (xml != null)
 									{
 										// OuterXml is read by reflection because the old document
@@ -349,7 +349,7 @@ namespace EPiServer.Migration
 									{
 										// No null check is made here; a missing _data value throws
 										// and ends the run through the rethrow below.
-										object xmlData = ((Dictionary<string, object>) xFormData.Fields)["_data"];
+										object xmlData = xFormData.Fields["_data"];
 										newXFormData.Data = new SerializableXmlDocument();
                                         PropertyInfo outerXmlProp = xmlData.GetType().GetProperty("OuterXml");
                                         MethodInfo outerXmlGetMethod = outerXmlProp.GetGetMethod();
@@ -365,14 +365,13 @@ namespace EPiServer.Migration
 
 								case "ServiceDescriptionItem":
 									#region ServiceDescriptionItem
-									ServiceDescriptionItem ServiceItem =
+									ServiceDescriptionItem serviceItem =
 										new ServiceDescriptionItem(new InternalItem(sourceId, itemInfo.Name));
 									ItemFields serviceData;
 									if (!TryReadItemFields(sourceId, null, context462, session, out serviceData))
 										break;
-									object serviceDescriptionObj = ((Dictionary<string, object>) serviceData.Fields)["_serviceDescription"];
-									ServiceItem.ServiceDescription = SetServiceDescription(ctx, serviceData);
-									session.Save(ServiceItem);
+									serviceItem.ServiceDescription = SetServiceDescription(ctx, serviceData);
+									session.Save(serviceItem);
 									break;
 								#endregion
 
@@ -385,7 +384,7 @@ namespace EPiServer.Migration
 									// propagates and stops the migration.
 									ItemFields dataItem = context462.GetItemFields(sourceId, "EPiServer.WebParts.Admin.WebPartRegistrationData, EPiServer.WebParts");
 
-									CopyFields((Dictionary<string, object>) dataItem.Fields, data);
+									CopyFields(dataItem.Fields, data);
 
 									session.Save(data);
 									break;
@@ -397,7 +396,7 @@ namespace EPiServer.Migration
 										new EPiServer.WebParts.UI.Admin.WebPartRegistrationParameter();
 									ItemFields paramItem = context462.GetItemFields(sourceId, "EPiServer.WebParts.Admin.WebPartRegistrationParameter, EPiServer.WebParts");
 
-									CopyFields((Dictionary<string, object>) paramItem.Fields, param);
+									CopyFields(paramItem.Fields, param);
 
 									session.Save(param);
 									break;
@@ -424,11 +423,11 @@ namespace EPiServer.Migration
 									// register them.
 									producer.ServiceDescription = SetServiceDescription(ctx, producerData);
 									// Ensure offered portlets are added
-									PortletDescription[] portLs = producer.ServiceDescription.offeredPortlets;
-									if (portLs != null && portLs.Length > 0)
+									PortletDescription[] offeredPortlets = producer.ServiceDescription.offeredPortlets;
+									if (offeredPortlets != null && offeredPortlets.Length > 0)
 									{
 										foreach (
-											PortletDescription portlet in portLs)
+											PortletDescription portlet in offeredPortlets)
 										{
 											producer.AddPortletDescription(portlet);
 										}
@@ -523,7 +522,7 @@ namespace EPiServer.Migration
 
 									// A plain read is tried first, then a read with the explicit
 									// old type name, and last a session load. Only when all three
-									// fail is the warning logged. The break at 487 skips
+									// fail is the warning logged. The inner break skips
 									// UpgradeItem either way.
 									ItemFields mirroringInfo = null;
 									try
@@ -665,7 +664,7 @@ namespace EPiServer.Migration
 			// Each array is rebuilt as new current-type elements by copying fields, and the cookie
 			// protocol is cast from its stored int. Model and resource list are created only when
 			// present; locales are assigned directly.
-			object serviceDescriptorObj = ((Dictionary<string, object>)serviceFields.Fields)["_serviceDescription"];
+			object serviceDescriptorObj = serviceFields.Fields["_serviceDescription"];
 			ServiceDescription serviceDescription = new ServiceDescription();
 			serviceDescription.offeredPortlets = UpgradeArray<PortletDescription>(GetField<Array>("offeredPortlets", serviceDescriptorObj), ctx);
 			serviceDescription.userCategoryDescriptions = UpgradeArray<ItemDescription>(GetField<Array>("userCategoryDescriptions", serviceDescriptorObj), ctx);
@@ -715,7 +714,7 @@ namespace EPiServer.Migration
 		/// </summary>
 		/// <param name="sender"></param>
 		/// <param name="args"></param>
-		private static void Program_MigratingInstance(object sender, MigrateInstanceEventArgs args)
+		private static void MigratePageReference(object sender, MigrateInstanceEventArgs args)
 		{
 			if (args.Handled)
 				return;
@@ -867,15 +866,15 @@ namespace EPiServer.Migration
 		private static void DropSchemas()
 		{
 			DataAccess dataAccess = DataAccess.CreateInstance(MigrationEngine.CurrentContext.ConfigurationHandler.SourceConfig);
-			StreamReader sw = new StreamReader(MigrationEngine.CurrentContext.SqlFilesLocation + "DropSchemas.sql");
-			dataAccess.ExecuteSqlFile(sw);
+			StreamReader sqlFile = new StreamReader(MigrationEngine.CurrentContext.SqlFilesLocation + "DropSchemas.sql");
+			dataAccess.ExecuteSqlFile(sqlFile);
 		}
 
 		private static void DropIndexes()
 		{
 			DataAccess dataAccess = DataAccess.CreateInstance(MigrationEngine.CurrentContext.ConfigurationHandler.SourceConfig);
-			StreamReader sw = new StreamReader(MigrationEngine.CurrentContext.SqlFilesLocation + "DropIndexes.sql");
-			dataAccess.ExecuteSqlFile(sw);
+			StreamReader sqlFile = new StreamReader(MigrationEngine.CurrentContext.SqlFilesLocation + "DropIndexes.sql");
+			dataAccess.ExecuteSqlFile(sqlFile);
 		}
 
 		private static string GetUserNameFromSid(int sid)
@@ -1119,7 +1118,7 @@ namespace EPiServer.Migration
 		{
 			ClassFactory.Instance = new DefaultBaseLibraryFactory("DefaultBLF");
 
-			// The store names here must match the name passed to CreateSession in Update.
+			// The Oracle store name here must match the name passed to CreateSession in Update.
 			if (isOracle)
 				Context.Repository.DefaultObjectStore = new OracleObjectStore("oracle", connectionString);
 			else
@@ -1297,15 +1296,15 @@ namespace EPiServer.Migration
 		private static void CopyTblSchema()
 		{
 			DataAccess dataAccess = DataAccess.CreateInstance(MigrationEngine.CurrentContext.ConfigurationHandler.SourceConfig);
-			StreamReader sw = new StreamReader(MigrationEngine.CurrentContext.SqlFilesLocation + "CreateTempSchema.sql");
-			dataAccess.ExecuteSqlFile(sw);
+			StreamReader sqlFile = new StreamReader(MigrationEngine.CurrentContext.SqlFilesLocation + "CreateTempSchema.sql");
+			dataAccess.ExecuteSqlFile(sqlFile);
 		}
 
 		private static void RemoveTemporaryTblSchema()
 		{
 			DataAccess dataAccess = DataAccess.CreateInstance(MigrationEngine.CurrentContext.ConfigurationHandler.SourceConfig);
-			StreamReader sw = new StreamReader(MigrationEngine.CurrentContext.SqlFilesLocation + "RemoveTempSchema.sql");
-			dataAccess.ExecuteSqlFile(sw);
+			StreamReader sqlFile = new StreamReader(MigrationEngine.CurrentContext.SqlFilesLocation + "RemoveTempSchema.sql");
+			dataAccess.ExecuteSqlFile(sqlFile);
 		}
 	}
 }

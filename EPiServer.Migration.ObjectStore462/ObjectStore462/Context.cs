@@ -1,7 +1,6 @@
 using System;
 using System.Data.SqlClient;
 using System.Runtime.Serialization.Formatters.Soap;
-using WU = EPiServer;
 using EPiServer.BaseLibrary;
 using EPiServer.BaseLibrary.Serialization;
 using EPiServer.Implementation.Serialization;
@@ -83,11 +82,11 @@ namespace EPiServer.Migration.ObjectStore462
             RegisterSchemas();
             if (!IsOracle)
             {
-                WU.BaseLibrary.Context.Repository.DefaultObjectStore = new SqlObjectStore("default", ConnectionString);
+                EPiServer.BaseLibrary.Context.Repository.DefaultObjectStore = new SqlObjectStore("default", ConnectionString);
             }
             else
             {
-                WU.BaseLibrary.Context.Repository.DefaultObjectStore = new OracleObjectStore("oracle", ConnectionString);
+                EPiServer.BaseLibrary.Context.Repository.DefaultObjectStore = new OracleObjectStore("oracle", ConnectionString);
             }
         }
 
@@ -98,9 +97,9 @@ namespace EPiServer.Migration.ObjectStore462
         private void RegisterSchemas()
         {
             TypeSchemaBuilder.RegisterSchemaAndType("DefaultItem", typeof(DefaultItem));
-            TypeSchemaBuilder.RegisterSchemaAndType("FileItem", typeof(WU.FileSystem.Handler.VersioningStore.FileItem));
-            TypeSchemaBuilder.RegisterSchemaAndType("DirectoryItem", typeof(WU.FileSystem.Handler.VersioningStore.DirectoryItem));
-            TypeSchemaBuilder.RegisterSchemaAndType("FileRevision", typeof(WU.FileSystem.Handler.VersioningStore.FileRevision));
+            TypeSchemaBuilder.RegisterSchemaAndType("FileItem", typeof(EPiServer.FileSystem.Handler.VersioningStore.FileItem));
+            TypeSchemaBuilder.RegisterSchemaAndType("DirectoryItem", typeof(EPiServer.FileSystem.Handler.VersioningStore.DirectoryItem));
+            TypeSchemaBuilder.RegisterSchemaAndType("FileRevision", typeof(EPiServer.FileSystem.Handler.VersioningStore.FileRevision));
             TypeSchemaBuilder.RegisterSchemaAndType("DefaultProducerOfferedPortlet", typeof(ElektroPost.Wsrp.Producer.Driver.DefaultProducerOfferedPortlet));
             TypeSchemaBuilder.RegisterSchemaAndType("DefaultConsumerConfiguredPortlet", typeof(ElektroPost.Wsrp.Producer.Driver.DefaultConsumerConfiguredPortlet));
             TypeSchemaBuilder.RegisterSchemaAndType("DefaultClientPage", typeof(ElektroPost.Wsrp.Consumer.Driver.DefaultClientPage));
@@ -133,10 +132,10 @@ namespace EPiServer.Migration.ObjectStore462
         /// Requires the type to have a public constructor taking a single string id; a type that is
         /// not an IClassFactory yields null through the as cast.
         /// </summary>
-        private static IClassFactory CreateClassFactory(string type, string id)
+        private static IClassFactory CreateClassFactory(string typeName, string id)
         {
-            Type t = Type.GetType(type, true);
-            return Activator.CreateInstance(t, new object[] { id }) as IClassFactory;
+            Type factoryType = Type.GetType(typeName, true);
+            return Activator.CreateInstance(factoryType, new object[] { id }) as IClassFactory;
         }
 
         /// <summary>
@@ -145,7 +144,7 @@ namespace EPiServer.Migration.ObjectStore462
         /// </summary>
         private static void RegisterSchemaAndType(string schemaId, Type type)
         {
-            if (WU.BaseLibrary.Context.Repository.SchemaForType(type) == null)
+            if (EPiServer.BaseLibrary.Context.Repository.SchemaForType(type) == null)
             {
                 TypeSchemaBuilder.RegisterSchemaAndType(schemaId, type);
             }

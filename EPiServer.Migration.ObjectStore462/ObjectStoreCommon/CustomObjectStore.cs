@@ -5,7 +5,6 @@ using System.Runtime.Serialization.Formatters.Soap;
 using System.Runtime.Serialization;
 using System.Reflection;
 using System.IO;
-using WU = EPiServer;
 using EPiServer.Implementation;
 using EPiServer.Implementation.StoreEntries;
 using EPiServer.BaseLibrary;
@@ -82,7 +81,7 @@ namespace EPiServer.Migration.ObjectStoreCommon
         private static SurrogateSelector CreateSurrogateSelector(string typeName)
         {
             Type type = Type.GetType(typeName, true);
-            ISchema schema = WU.BaseLibrary.Context.Repository.SchemaForType(type);
+            ISchema schema = EPiServer.BaseLibrary.Context.Repository.SchemaForType(type);
             SurrogateSelector selector = new SurrogateSelector();
             selector.AddSurrogate(
                 type,

@@ -26,13 +26,13 @@ namespace EPiServer.Migration.ObjectStoreCommon
                 providerName = "System.Data.SqlClient";
             }
 
-            IDbConnection _connection = null;
+            IDbConnection connection = null;
             // Provider lookup uses the registered invariant names, so the provider must be
             // registered in machine or application configuration.
-            DbProviderFactory _factory = DbProviderFactories.GetFactory(providerName);
-            _connection = _factory.CreateConnection();
-            _connection.ConnectionString = connectionString;
-            return _connection;
+            DbProviderFactory factory = DbProviderFactories.GetFactory(providerName);
+            connection = factory.CreateConnection();
+            connection.ConnectionString = connectionString;
+            return connection;
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WU = EPiServer;
 using EPiServer.BaseLibrary;
 using EPiServer.Implementation;
 using System.Reflection;
@@ -71,7 +70,7 @@ namespace EPiServer.Migration.ObjectStoreCommon
         /// </summary>
         public void Load()
         {
-            ISession session = WU.BaseLibrary.Context.Current.Repository.CreateSession();
+            ISession session = EPiServer.BaseLibrary.Context.Current.Repository.CreateSession();
             try
             {
                 _item = session.Load(Id);
@@ -119,7 +118,7 @@ namespace EPiServer.Migration.ObjectStoreCommon
         private static void RegisterSchemaAndType(string typeName)
         {
             Type type = Type.GetType(typeName, true);
-            if (WU.BaseLibrary.Context.Repository.SchemaForType(type) == null)
+            if (EPiServer.BaseLibrary.Context.Repository.SchemaForType(type) == null)
             {
                 TypeSchemaBuilder.RegisterSchemaAndType(type.ToString(), type);
             }
