@@ -96,7 +96,7 @@ namespace EPiServer.Migration
                 {
                     Progress progress = LoadProgress();
                     xmlWriter.WriteElementString("status", progress.Status);
-                    xmlWriter.WriteElementString("ConvertedProperties", getConvertedProperties(progress).ToString());
+                    xmlWriter.WriteElementString("ConvertedProperties", GetConvertedPropertyCount(progress).ToString());
                     xmlWriter.WriteElementString("description", HttpUtility.HtmlEncode(progress.Description));
                     xmlWriter.WriteElementString("failedProperties", FailedProperties);
 
@@ -120,7 +120,7 @@ namespace EPiServer.Migration
                     // Job already started
                     Progress progress = LoadProgress();
                     xmlWriter.WriteElementString("status", progress.Status);
-                    xmlWriter.WriteElementString("ConvertedProperties", getConvertedProperties(progress).ToString());
+                    xmlWriter.WriteElementString("ConvertedProperties", GetConvertedPropertyCount(progress).ToString());
                     xmlWriter.WriteElementString("description", HttpUtility.HtmlEncode(progress.Description));
                     xmlWriter.WriteElementString("failedProperties", FailedProperties);
 
@@ -262,13 +262,13 @@ namespace EPiServer.Migration
                 {
                     return url;
                 }
-                int robotElCommaPosition = url.IndexOf('.', robotIndicatorPosition);
-                if (robotElCommaPosition < 0)
+                int robotDotPosition = url.IndexOf('.', robotIndicatorPosition);
+                if (robotDotPosition < 0)
                 {
                     return url;
                 }
-                int questionMarkCommaPosition = url.IndexOf('?', robotElCommaPosition);
-                if (questionMarkCommaPosition < 0)
+                int questionMarkPosition = url.IndexOf('?', robotDotPosition);
+                if (questionMarkPosition < 0)
                 {
                     var index = url.IndexOf('?');
                     if (index > 0)
@@ -280,12 +280,12 @@ namespace EPiServer.Migration
                 UrlBuilder orgUrl = new UrlBuilder(url);
                 StringBuilder newUrlString = new StringBuilder(url.Length);
                 newUrlString.Append(url.Substring(0, robotIndicatorPosition));
-                newUrlString.Append(url.Substring(robotElCommaPosition, (questionMarkCommaPosition < 0 ? url.Length : questionMarkCommaPosition) - robotElCommaPosition));
+                newUrlString.Append(url.Substring(robotDotPosition, (questionMarkPosition < 0 ? url.Length : questionMarkPosition) - robotDotPosition));
                 UrlBuilder newUrl = new UrlBuilder(newUrlString.ToString());
                 string id = orgUrl.QueryCollection["id"];
                 if (string.IsNullOrEmpty(id))
                 {
-                    id = url.Substring(robotIndicatorPosition + 4, robotElCommaPosition - robotIndicatorPosition - 4);
+                    id = url.Substring(robotIndicatorPosition + 4, robotDotPosition - robotIndicatorPosition - 4);
                 }
                 newUrl.QueryCollection.Add("id", id);
 
@@ -322,7 +322,7 @@ namespace EPiServer.Migration
                 string updateCommand = DataAccessBase.IsOracle ? OracleUpdate : SqlUpdate;
 
                 IDataReader reader = cmdRead.ExecuteReader();
-                int num = 0;
+                int rowCount = 0;
                 while (reader.Read())
                 {
                     try
@@ -418,7 +418,7 @@ namespace EPiServer.Migration
                     {
                         AddFailure("Failed to convert property, reason:", e);
                     }
-                    if (num++ % _flushNumber == 0)
+                    if (rowCount++ % _flushNumber == 0)
                     {
                         SaveProgress(_currentProgress);
                     }
@@ -426,10 +426,10 @@ namespace EPiServer.Migration
             }
             finally
             {
-                if (conReader.State != 0)
+                if (conReader.State != ConnectionState.Closed)
                     conReader.Close();
 
-                if (conWriter.State != 0)
+                if (conWriter.State != ConnectionState.Closed)
                     conWriter.Close();
             }
 
@@ -505,7 +505,7 @@ namespace EPiServer.Migration
                 string updateCommand = DataAccessBase.IsOracle ? OracleUpdateSoftLink : SqlUpdateSoftLink;
 
                 IDataReader reader = cmdRead.ExecuteReader();
-                int num = 0;
+                int rowCount = 0;
                 while (reader.Read())
                 {
                     string url = string.Empty;
@@ -523,19 +523,19 @@ namespace EPiServer.Migration
                     {
                         AddFailure(String.Format("Failed to convert softlink {0}", url), e);
                     }
-                    if (num++ % _flushNumber == 0)
+                    if (rowCount++ % _flushNumber == 0)
                     {
-                        _currentProgress.Description = (string.Format("softlink:Processed {0} softlinks", num.ToString()));
+                        _currentProgress.Description = (string.Format("softlink:Processed {0} softlinks", rowCount.ToString()));
                         SaveProgress(_currentProgress);
                     }
                 }
             }
             finally
             {
-                if (conReader.State != 0)
+                if (conReader.State != ConnectionState.Closed)
                     conReader.Close();
 
-                if (conWriter.State != 0)
+                if (conWriter.State != ConnectionState.Closed)
                     conWriter.Close();
             }
 
@@ -585,10 +585,10 @@ namespace EPiServer.Migration
             }
             finally
             {
-                if (conReader.State != 0)
+                if (conReader.State != ConnectionState.Closed)
                     conReader.Close();
 
-                if (conWriter.State != 0)
+                if (conWriter.State != ConnectionState.Closed)
                     conWriter.Close();
             }
         }
@@ -612,13 +612,13 @@ namespace EPiServer.Migration
                     {
                         AddPropertyFailure(dynamicProperty.PropertyValue.Name, "Failed to set dynamic property " + dynamicProperty.PropertyValue.Name + " for page:{0}", e);
                     }
-                    DynamicPropertyCollection page;
-                    if (!dynamicCollections.TryGetValue(dynamicProperty.PageLink, out page))
+                    DynamicPropertyCollection pageProperties;
+                    if (!dynamicCollections.TryGetValue(dynamicProperty.PageLink, out pageProperties))
                     {
-                        page = new DynamicPropertyCollection();
-                        dynamicCollections[dynamicProperty.PageLink] = page;
+                        pageProperties = new DynamicPropertyCollection();
+                        dynamicCollections[dynamicProperty.PageLink] = pageProperties;
                     }
-                    page.Add(dynamicProperty);
+                    pageProperties.Add(dynamicProperty);
                 }
             }
 
@@ -678,37 +678,37 @@ namespace EPiServer.Migration
                     xhtmlString = pageDefinitionType;
                 }
             }
-            List<PageDefinition> targe = new List<PageDefinition>();
-            foreach (var item in _propertiesToConvert)
+            List<PageDefinition> longStringDefinitions = new List<PageDefinition>();
+            foreach (var definitionId in _propertiesToConvert)
             {
-                PageDefinition pDef = PageDefinition.Load(item);
-                if(pDef.Type.ID == longString.ID) targe.Add(pDef);
+                PageDefinition pDef = PageDefinition.Load(definitionId);
+                if(pDef.Type.ID == longString.ID) longStringDefinitions.Add(pDef);
             }
 
-            foreach (PageDefinition pageType in targe)
+            foreach (PageDefinition pageDefinition in longStringDefinitions)
             {
 
-                PageType pageDefinitionType = PageType.Load(pageType.PageTypeID);
+                PageType pageType = PageType.Load(pageDefinition.PageTypeID);
 
                 try
                 {
-                    pageType.Type = xhtmlString;
-                    pageType.Save();
+                    pageDefinition.Type = xhtmlString;
+                    pageDefinition.Save();
                 }
                 catch (Exception ex)
                 {
-                    AddPropertyFailure(pageType.Name, "Failed to convert property {0} to XhtmlString", ex);
-                    _currentProgress.FailedPropertyConversions[pageType.Name] = new List<PageProperty>();
+                    AddPropertyFailure(pageDefinition.Name, "Failed to convert property {0} to XhtmlString", ex);
+                    _currentProgress.FailedPropertyConversions[pageDefinition.Name] = new List<PageProperty>();
                     continue;
                 }
 
                 List<string> pageProperties;
-                if (!_currentProgress.ConvertedXhtmlProperties.TryGetValue(pageDefinitionType.Name, out pageProperties))
+                if (!_currentProgress.ConvertedXhtmlProperties.TryGetValue(pageType.Name, out pageProperties))
                 {
                     pageProperties = new List<string>();
                 }
-                pageProperties.Add(pageType.Name);
-                _currentProgress.ConvertedXhtmlProperties[pageDefinitionType.Name] = pageProperties;
+                pageProperties.Add(pageDefinition.Name);
+                _currentProgress.ConvertedXhtmlProperties[pageType.Name] = pageProperties;
             }
         }
 
@@ -725,7 +725,7 @@ namespace EPiServer.Migration
         }
 
 
-        private int getConvertedProperties(Progress progress)
+        private int GetConvertedPropertyCount(Progress progress)
         {
             return progress.ConvertedProperties.Count;
         }
@@ -850,7 +850,7 @@ namespace EPiServer.Migration
             // Start document
             xmlWriter.WriteStartDocument();
 
-            // Start report element
+            // Start progress element
             xmlWriter.WriteStartElement("progress");
             xmlWriter.WriteElementString("status", progress.Status);
             xmlWriter.WriteElementString("description", progress.Description);
@@ -875,11 +875,11 @@ namespace EPiServer.Migration
             {
                 xmlWriter.WriteStartElement("pagetype");
                 xmlWriter.WriteElementString("name", pageType.Key);
-                foreach (PageProperty propertyName in pageType.Value)
+                foreach (PageProperty property in pageType.Value)
                 {
                     xmlWriter.WriteStartElement("failedProperties");
-                    xmlWriter.WriteElementString("pageid", propertyName.PageId.ToString());
-                    xmlWriter.WriteElementString("property", propertyName.PropertyName);
+                    xmlWriter.WriteElementString("pageid", property.PageId.ToString());
+                    xmlWriter.WriteElementString("property", property.PropertyName);
                     xmlWriter.WriteEndElement();
                 }
                 xmlWriter.WriteEndElement();
