@@ -115,9 +115,9 @@ namespace EPiServer.Migration
 						errorsFound.Add(string.Format("Unsupported version - database is already at EPiServer CMS 5 level. Migration demands database version is less than 5100. Current version {0}", version.ToString()));
 				}
 			}
-			catch (OracleException o)
+			catch (OracleException ex)
 			{
-				errorsFound.Add(string.Format("Could not connect to database, reason: {0}", o.Message));
+				errorsFound.Add(string.Format("Could not connect to database, reason: {0}", ex.Message));
 			}
 
 			errorsFound.AddRange(ValidateMembershipProvidersInstalled(connectionString));
@@ -167,11 +167,11 @@ namespace EPiServer.Migration
 					// SELECT INTO raises NO_DATA_FOUND when no ORA_ASPNET_USERS table is visible,
 					// so the exception from this block is what signals a missing membership
 					// schema. It runs on the database being validated.
-					string str = "DECLARE  vTableName VARCHAR2(36); BEGIN SELECT AAT.table_name     into vTableName FROM ALL_ALL_TABLES AAT WHERE AAT.table_name = 'ORA_ASPNET_USERS'; END;";
+					string checkTableSql = "DECLARE  vTableName VARCHAR2(36); BEGIN SELECT AAT.table_name     into vTableName FROM ALL_ALL_TABLES AAT WHERE AAT.table_name = 'ORA_ASPNET_USERS'; END;";
 					using (OracleConnection con = new OracleConnection(connectionString))
 					{
 						con.Open();
-						new OracleCommand(str, con).ExecuteNonQuery();
+						new OracleCommand(checkTableSql, con).ExecuteNonQuery();
 					}
 				}
 				catch (Exception ex)
@@ -650,12 +650,12 @@ namespace EPiServer.Migration
 			{
 				conn.Open();
 
-				OracleCommand cmdGetPageChanged = conn.CreateCommand();
-				cmdGetPageChanged.CommandTimeout = CommandTimeout;
+				OracleCommand cmdGetSubscriptionInfo = conn.CreateCommand();
+				cmdGetSubscriptionInfo.CommandTimeout = CommandTimeout;
 
 				// The left join keeps EPSUBSCRIBE-* properties that have no page definition; rows
 				// qualify either by property name or by a definition named EPSUBSCRIBE.
-				cmdGetPageChanged.CommandText = @"SELECT  tblSID.Name as UserName, 
+				cmdGetSubscriptionInfo.CommandText = @"SELECT  tblSID.Name as UserName, 
                                             tblUserProperty.name as PropertyName,
                                             tblUserProperty.fkPageId as PageID,
                                             tblUserProperty.String as dt_string,
@@ -667,9 +667,9 @@ namespace EPiServer.Migration
                                     where tblUserProperty.name = 'EPSUBSCRIBE-LASTMSG' or tblUserProperty.name = 'EPSUBSCRIBE-LANGUAGE' or 
                                           tblUserProperty.name = 'EPSUBSCRIBE-INTERVAL' or  tblPageDefinition.name='EPSUBSCRIBE' 
                                     order by  tblUserProperty.fkSID";
-				cmdGetPageChanged.ExecuteNonQuery();
+				cmdGetSubscriptionInfo.ExecuteNonQuery();
 
-				OracleDataAdapter dataAdapter = new OracleDataAdapter(cmdGetPageChanged);
+				OracleDataAdapter dataAdapter = new OracleDataAdapter(cmdGetSubscriptionInfo);
 
 				DataSet resultSet = new DataSet();
 				dataAdapter.Fill(resultSet);

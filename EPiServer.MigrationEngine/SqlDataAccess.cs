@@ -81,10 +81,10 @@ namespace EPiServer.Migration
 
                     // The return value is declared BigInt and then retyped to Int32, so the cast
                     // to int below matches the boxed value.
-                    SqlParameter partVersion = new SqlParameter("ReturnValue", SqlDbType.BigInt);
-                    partVersion.DbType = DbType.Int32;
-                    partVersion.Direction = ParameterDirection.ReturnValue;
-                    cmd.Parameters.Add(partVersion);
+                    SqlParameter versionParameter = new SqlParameter("ReturnValue", SqlDbType.BigInt);
+                    versionParameter.DbType = DbType.Int32;
+                    versionParameter.Direction = ParameterDirection.ReturnValue;
+                    cmd.Parameters.Add(versionParameter);
                     cn.Open();
 
                     cmd.ExecuteNonQuery();
@@ -134,15 +134,15 @@ namespace EPiServer.Migration
 
                     // Placeholder substitution is applied to each line only when both a regex and
                     // a handler are given; otherwise lines are sent as read.
-                    bool skipHeaders = placeHolderRegex == null || placeHolderHandler == null;
+                    bool skipPlaceHolders = placeHolderRegex == null || placeHolderHandler == null;
 
 					// Lines are collected until a line equal to "GO" (any case) or the end of the
 					// stream; the "GO" line itself is never sent. The last line of a script that
 					// does not end with a GO line belongs to the last batch.
 					string stmt;
-					for (stmt = skipHeaders ? sqlStatements.ReadLine() : placeHolderRegex.Replace(sqlStatements.ReadLine(), placeHolderHandler);
+					for (stmt = skipPlaceHolders ? sqlStatements.ReadLine() : placeHolderRegex.Replace(sqlStatements.ReadLine(), placeHolderHandler);
 						!sqlStatements.EndOfStream && !string.Equals("GO", stmt, StringComparison.OrdinalIgnoreCase);
-						stmt = skipHeaders ? sqlStatements.ReadLine() : placeHolderRegex.Replace(sqlStatements.ReadLine(), placeHolderHandler))
+						stmt = skipPlaceHolders ? sqlStatements.ReadLine() : placeHolderRegex.Replace(sqlStatements.ReadLine(), placeHolderHandler))
 					{
 						query.Append(stmt).Append("\r\n");
 					}
@@ -232,7 +232,7 @@ GO";
             // The "Go" inside this string is on the same line as the rest, so the batch splitter
             // does not see it and the whole text, including sqlUpdate, runs as one batch. @@error
             // only reflects the last statement of sqlUpdate, so earlier failures do not trigger
-            // the rollback. The trailing GO line is required so the final line is executed.
+            // the rollback.
             String updStmt = @" BEGIN TRANSACTION  Go " + sqlUpdate + @" IF @@error <> 0 AND @@trancount > 0 ROLLBACK TRANSACTION ELSE COMMIT TRANSACTION 
 GO";
 
@@ -334,7 +334,7 @@ GO";
                 if (fallbackValue.EndsWith(","))
                     fallbackValue = fallbackValue.Substring(0, fallbackValue.Length - 1);
                 // Each UPDATE is followed by its own GO line, so every row is sent as a separate
-                // batch; the final GO keeps the last UPDATE from being dropped by the splitter.
+                // batch.
                 updLanguageFallbackScript += "UPDATE [dbo].[tblPageLanguageSetting] SET [tblPageLanguageSetting].LanguageBranchFallback=" + GetNullableString(fallbackValue) + @"   WHERE [tblPageLanguageSetting].fkPageID='" + idArray[0].Replace("'", "''") + "' AND [tblPageLanguageSetting].fkLanguageBranchID ='" + idArray[1].Replace("'", "''") + @"'
 GO
 ";
@@ -531,11 +531,11 @@ GO
             {
                 cn.Open();
 
-                SqlCommand userPropertyDataCmd = cn.CreateCommand();
-                userPropertyDataCmd.CommandTimeout = this.CommandTimeout;
+                SqlCommand userDataCmd = cn.CreateCommand();
+                userDataCmd.CommandTimeout = this.CommandTimeout;
 
 
-                userPropertyDataCmd.CommandText = @"
+                userDataCmd.CommandText = @"
                                 SELECT
                                 tblSID.Name as UserName,  
                                 tblUser.Address as Address,
@@ -551,10 +551,10 @@ GO
                                 on tblSID.pkID = tblUser.fkSID 
                                 order by  tblUser.fkSID";
 
-                userPropertyDataCmd.ExecuteNonQuery();
+                userDataCmd.ExecuteNonQuery();
 
 
-                SqlDataAdapter adapter = new SqlDataAdapter(userPropertyDataCmd);
+                SqlDataAdapter adapter = new SqlDataAdapter(userDataCmd);
                 DataSet result = new DataSet();
                 adapter.Fill(result);
 
