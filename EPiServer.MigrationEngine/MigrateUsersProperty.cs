@@ -68,10 +68,10 @@ namespace EPiServer.Migration
             if (_access == null)
                 _access = DataAccess.CreateInstance(MigrationEngine.CurrentContext.ConfigurationHandler.SourceConfig);
             UserAndGroupHandler.SetConnectionString(false);
-            ReadProfilePropertis();
+            ReadProfileProperties();
         }
 
-        private void ReadProfilePropertis()
+        private void ReadProfileProperties()
         {
             // Reads the profile properties declared in this tool's own config file. Only those
             // names are copied by the default branch of SetProperty.
@@ -86,24 +86,24 @@ namespace EPiServer.Migration
 
             }
 
-            foreach (System.Web.Configuration.ProfilePropertySettings expro in section.PropertySettings)
+            foreach (System.Web.Configuration.ProfilePropertySettings propertySettings in section.PropertySettings)
             {
                 // A property name declared twice in the config would make Add throw.
-                _profilePropertiesInfo.Add(expro.Name, expro.Type);
+                _profilePropertiesInfo.Add(propertySettings.Name, propertySettings.Type);
             }
         }
 
         private void SetProperty(EPiServerProfile profile, string propertyName, object propertyValue, DataRow userProperties, TypeOfProfile typeofProfile)
         {
-            MigrateUserPropertyEventArgs networkArgs = new MigrateUserPropertyEventArgs(propertyName, propertyValue, profile);
-            OnUserPropertyMigration(networkArgs);
+            MigrateUserPropertyEventArgs eventArgs = new MigrateUserPropertyEventArgs(propertyName, propertyValue, profile);
+            OnUserPropertyMigration(eventArgs);
 
-            if (networkArgs.Cancel)
+            if (eventArgs.Cancel)
                 return;
 
             // The switch, the declared-property check and the values use the name and value a
             // handler may have changed.
-            switch (networkArgs.PropertyName)
+            switch (eventArgs.PropertyName)
             {
                 case "UserGuiSettingToolbar":
                     break;
@@ -113,18 +113,18 @@ namespace EPiServer.Migration
                     break;
                 case "EPSUBSCRIBE-INTERVAL":
                     if (typeofProfile == TypeOfProfile.SubscriptionProfile)
-                        GetSubscriptionInfo(profile).Interval = System.Convert.ToInt32(networkArgs.PropertyValue.ToString());
+                        GetSubscriptionInfo(profile).Interval = System.Convert.ToInt32(eventArgs.PropertyValue.ToString());
                     break;
                 case "EPSUBSCRIBE-LASTMSG":
                     if (typeofProfile == TypeOfProfile.SubscriptionProfile)
                     { 
                         SubscriptionInfo subscriptionInfo = GetSubscriptionInfo(profile);
-                        subscriptionInfo.LastMessage = string.IsNullOrEmpty(networkArgs.PropertyValue.ToString()) ? DateTime.MinValue : System.Convert.ToDateTime(networkArgs.PropertyValue.ToString()); 
+                        subscriptionInfo.LastMessage = string.IsNullOrEmpty(eventArgs.PropertyValue.ToString()) ? DateTime.MinValue : System.Convert.ToDateTime(eventArgs.PropertyValue.ToString()); 
                     }
                     break;
                 case "EPSUBSCRIBE-LANGUAGE":
                     if (typeofProfile == TypeOfProfile.SubscriptionProfile)
-                        HandleSubscriptionLanguage(profile, System.Convert.ToInt32(userProperties["PageID"].ToString()), networkArgs.PropertyValue.ToString());
+                        HandleSubscriptionLanguage(profile, System.Convert.ToInt32(userProperties["PageID"].ToString()), eventArgs.PropertyValue.ToString());
                     break;
                 case "FileManagerFavorites":
                     // The favorites path list is stored as one string separated by '|'.
@@ -160,27 +160,27 @@ namespace EPiServer.Migration
                     GetTheEditTreeSetting(profile).SettingsEnabled = Convert.ToBoolean(userProperties["dt_bool"]);
                     break;
                 case "Title":
-                    profile.Title = networkArgs.PropertyValue.ToString();
+                    profile.Title = eventArgs.PropertyValue.ToString();
                     break;
                 case "Company":
-                    profile.Company = networkArgs.PropertyValue.ToString();
+                    profile.Company = eventArgs.PropertyValue.ToString();
                     break;
                 case "Language":
-                    if (networkArgs.PropertyValue != null && !string.IsNullOrEmpty(networkArgs.PropertyValue.ToString()))
-                        profile.Language = networkArgs.PropertyValue.ToString().Trim();
+                    if (eventArgs.PropertyValue != null && !string.IsNullOrEmpty(eventArgs.PropertyValue.ToString()))
+                        profile.Language = eventArgs.PropertyValue.ToString().Trim();
                     break;
                 case "FirstName":
-                    profile.FirstName = networkArgs.PropertyValue.ToString();
+                    profile.FirstName = eventArgs.PropertyValue.ToString();
                     break;
                 case "LastName":
-                    profile.LastName = networkArgs.PropertyValue.ToString();
+                    profile.LastName = eventArgs.PropertyValue.ToString();
                     break;
                 case "Email":
-                    profile.Email = networkArgs.PropertyValue.ToString();
+                    profile.Email = eventArgs.PropertyValue.ToString();
                     break;
                 default:
-                    if (_profilePropertiesInfo.ContainsKey(networkArgs.PropertyName))
-                        profile.SetPropertyValue(networkArgs.PropertyName, networkArgs.PropertyValue);
+                    if (_profilePropertiesInfo.ContainsKey(eventArgs.PropertyName))
+                        profile.SetPropertyValue(eventArgs.PropertyName, eventArgs.PropertyValue);
                     break;
             }
         }
@@ -281,7 +281,7 @@ namespace EPiServer.Migration
         /// Rows must arrive grouped by user name, because a profile is saved only when the name
         /// changes and once after the last row. Subscriptions are migrated at the end.
         /// </summary>
-        public int MigratePerofileInfo()
+        public int MigrateProfileInfo()
         {
             Init();
 
@@ -293,10 +293,10 @@ namespace EPiServer.Migration
                 EPiServerProfile profile = null;
                 for (int i = 0; i < cntProfiles; i++)
                 {
-                    DataRow userPeroperties = DsProfile.Tables[0].Rows[i];
+                    DataRow userProperties = DsProfile.Tables[0].Rows[i];
                     // A row that yields nothing keeps the current profile, so the properties
                     // already set on it are still saved.
-                    profile = CreateUserProperies(userPeroperties, profile);
+                    profile = CreateUserProperties(userProperties, profile);
                 }
 
                 if (profile != null)
@@ -308,10 +308,10 @@ namespace EPiServer.Migration
             return cntProfiles;
         }
 
-        private EPiServerProfile CreateUserProperies(DataRow userPeroperties, EPiServerProfile current)
+        private EPiServerProfile CreateUserProperties(DataRow userProperties, EPiServerProfile current)
         {
             bool isNeedToSave = false;
-            string userName = userPeroperties["UserName"].ToString();
+            string userName = userProperties["UserName"].ToString();
             userName = HandleUserNameFormat(userName);
             if (current != null && userName != current.UserName)
             {
@@ -325,10 +325,10 @@ namespace EPiServer.Migration
             if (userName == current.UserName)
             {
                 string propertyName;
-                object value = FindProfileProperty(userPeroperties, out propertyName);
+                object value = FindProfileProperty(userProperties, out propertyName);
                 if (propertyName != null && value != null)
                 {
-                    SetProperty(current, propertyName, value, userPeroperties, TypeOfProfile.EPiRelatedProfile);
+                    SetProperty(current, propertyName, value, userProperties, TypeOfProfile.EPiRelatedProfile);
                     return current;
                 }
             }
@@ -383,25 +383,25 @@ namespace EPiServer.Migration
 
         public int MigrateBasicPersonalizeInfo()
         {
-            DataSet DsPeronalize = _access.GetPersonalizeInfo();
+            DataSet DsPersonalize = _access.GetPersonalizeInfo();
             int cntPersonalize = 0;
 
-            if (DsPeronalize.Tables != null && DsPeronalize.Tables[0].Rows != null)
+            if (DsPersonalize.Tables != null && DsPersonalize.Tables[0].Rows != null)
             {
-                cntPersonalize = DsPeronalize.Tables[0].Rows.Count;
+                cntPersonalize = DsPersonalize.Tables[0].Rows.Count;
                 for (int i = 0; i < cntPersonalize; i++)
                 {
-                    DataRow userPeroperties = DsPeronalize.Tables[0].Rows[i];
-                    CreateUserPersonalizeInfo(userPeroperties);
+                    DataRow userProperties = DsPersonalize.Tables[0].Rows[i];
+                    CreateUserPersonalizeInfo(userProperties);
                 }
             }
 
             return cntPersonalize;
         }
 
-        private void CreateUserPersonalizeInfo(DataRow userPeroperties)
+        private void CreateUserPersonalizeInfo(DataRow userProperties)
         {
-            string userName = userPeroperties["UserName"].ToString();
+            string userName = userProperties["UserName"].ToString();
             userName = HandleUserNameFormat(userName);
 
             // Each personalize row is its own profile and is saved right away, so several rows for
@@ -410,10 +410,10 @@ namespace EPiServer.Migration
 
             for (int i = 0; i < _personalizeInfo.Length; i++)
             {
-                if (userPeroperties[_personalizeInfo[i]] != null && !string.IsNullOrEmpty(userPeroperties[_personalizeInfo[i]].ToString()))
+                if (userProperties[_personalizeInfo[i]] != null && !string.IsNullOrEmpty(userProperties[_personalizeInfo[i]].ToString()))
                 {
-                    string propertyName = _personalizeInfo[i].ToString();
-                    string value = userPeroperties[_personalizeInfo[i]].ToString();
+                    string propertyName = _personalizeInfo[i];
+                    string value = userProperties[_personalizeInfo[i]].ToString();
                     SetProperty(current, propertyName, value, null, TypeOfProfile.BasicProfile);
                 }
             }
@@ -445,8 +445,8 @@ namespace EPiServer.Migration
 
                 for (int i = 0; i < cntpage; i++)
                 {
-                    DataRow userPeroperties = DsSubscription.Tables[0].Rows[i];
-                    current = CreateUserSubscriptionInfo(userPeroperties, current);
+                    DataRow userProperties = DsSubscription.Tables[0].Rows[i];
+                    current = CreateUserSubscriptionInfo(userProperties, current);
                 }
 
                 if (current != null)
@@ -456,11 +456,11 @@ namespace EPiServer.Migration
             return cntpage;
         }
 
-        private EPiServerProfile CreateUserSubscriptionInfo(DataRow userPeroperties, EPiServerProfile current)
+        private EPiServerProfile CreateUserSubscriptionInfo(DataRow userProperties, EPiServerProfile current)
         {
             bool isNeedToSave = false;
             // As with the profile rows, names are compared after the domain part is handled.
-            string userName = HandleUserNameFormat(userPeroperties["UserName"].ToString());
+            string userName = HandleUserNameFormat(userProperties["UserName"].ToString());
             if (current != null && userName != current.UserName)
             {
                 current.Save();
@@ -475,20 +475,20 @@ namespace EPiServer.Migration
 
             if (userName == current.UserName)
             {
-                string propertyName = userPeroperties["PropertyName"].ToString();
-                string value = FindSubscriptionProperty(userPeroperties, propertyName);
+                string propertyName = userProperties["PropertyName"].ToString();
+                string value = FindSubscriptionProperty(userProperties, propertyName);
 
                 if (!string.IsNullOrEmpty(value))
                 {
-                    SetProperty(current, propertyName, value, userPeroperties, TypeOfProfile.SubscriptionProfile);
+                    SetProperty(current, propertyName, value, userProperties, TypeOfProfile.SubscriptionProfile);
                 }
                 else
                 {
                     // A subscription row with no value still creates the page subscription when
                     // its definition type is EPSUBSCRIBE.
-                    if ((userPeroperties["PropertyDefinitionTypeName"] != null) && (userPeroperties["PropertyDefinitionTypeName"].ToString() == "EPSUBSCRIBE"))
+                    if ((userProperties["PropertyDefinitionTypeName"] != null) && (userProperties["PropertyDefinitionTypeName"].ToString() == "EPSUBSCRIBE"))
                     {
-                        SetProperty(current, "EPSUBSCRIBE", "EPSUBSCRIBE", userPeroperties, TypeOfProfile.SubscriptionProfile);
+                        SetProperty(current, "EPSUBSCRIBE", "EPSUBSCRIBE", userProperties, TypeOfProfile.SubscriptionProfile);
                     }
                 }
 

@@ -109,19 +109,17 @@ namespace EPiServer.Migration
                 MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Converting Custom Property's types and Assemblies...");
                 foreach (System.Data.DataRow row in customPropsDs.Tables[0].Rows)
                 {
-                    // Column reads go through the columns enum. Note that the TypeName column
-                    // feeds assemblyName and the AssemblyName column feeds id.
                     int typeId = Convert.ToInt32(row[(int)columns.PkID].ToString());
                     int type = Convert.ToInt32(row[(int)columns.Property].ToString());
                     string name = row[(int)columns.Name].ToString();
-                    string assemblyName = row[(int)columns.TypeName].ToString();
-                    string id = row[(int)columns.AssemblyName].ToString();
-                    string propertyOrListingType = assemblyName;
+                    string typeName = row[(int)columns.TypeName].ToString();
+                    string assemblyName = row[(int)columns.AssemblyName].ToString();
+                    string propertyOrListingType = typeName;
                     string namespaceString = propertyOrListingType;
                     string clsName = propertyOrListingType;
                     // Rows with an empty AssemblyName column, or named "WebPart" in any case, are
                     // skipped.
-                    if (id == string.Empty || string.Equals("WebPart", name, StringComparison.OrdinalIgnoreCase))
+                    if (assemblyName == string.Empty || string.Equals("WebPart", name, StringComparison.OrdinalIgnoreCase))
                         continue;
 
                     // Splits "A.B.C" into namespace "A.B" and class "C". With no dot, both parts
@@ -142,9 +140,9 @@ namespace EPiServer.Migration
                     {
                         sqls.Add(generatedFile, GenerateCustomPropertyAssembly(row[(int)columns.AssemblyName].ToString(), namespaceString, clsName, _baseType[Convert.ToInt32(row[(int)columns.Property])]));
                     }
-                    assemblyName = (string)sqls[generatedFile];
+                    typeName = (string)sqls[generatedFile];
 
-                    sqlUpdate += string.Format(_access.UpdatePropertiesStatement, name, assemblyName, _outputAssembly, typeId);
+                    sqlUpdate += string.Format(_access.UpdatePropertiesStatement, name, typeName, _outputAssembly, typeId);
                 }
                 if (_compileUnit != null)
                 {
@@ -190,14 +188,14 @@ namespace EPiServer.Migration
             _customNamespace.Imports.Add(new CodeNamespaceImport("System"));
             _compileUnit.Namespaces.Add(_customNamespace);
 
-            CodeTypeDeclaration policySettings = new CodeTypeDeclaration(clsName);
-            policySettings.BaseTypes.Add(baseType);
+            CodeTypeDeclaration propertyClass = new CodeTypeDeclaration(clsName);
+            propertyClass.BaseTypes.Add(baseType);
 
             CodeAttributeDeclaration cadTypePlugin = new CodeAttributeDeclaration(_customAttributePlugin);
 
-            policySettings.CustomAttributes.Add(cadTypePlugin);
+            propertyClass.CustomAttributes.Add(cadTypePlugin);
 
-            _customNamespace.Types.Add(policySettings);
+            _customNamespace.Types.Add(propertyClass);
 
             // The full type name returned here is written to the SQL update.
             return namespaceString + "." + clsName;

@@ -253,10 +253,10 @@ namespace EPiServer.Migration
 						throw new ConfigurationErrorsException(string.Format("Extension type {0} could not be loaded", pSettings.Type));
 
 					// The type is created through its public parameterless constructor.
-					object o = type.Assembly.CreateInstance(type.FullName, false, BindingFlags.CreateInstance, null, new object[] { }, null, new object[] { });
+					object extension = type.Assembly.CreateInstance(type.FullName, false, BindingFlags.CreateInstance, null, new object[] { }, null, new object[] { });
 
-					if (o is IMigrationExtension)
-						((IMigrationExtension)o).Initialize(_currentContext);
+					if (extension is IMigrationExtension)
+						((IMigrationExtension)extension).Initialize(_currentContext);
 					else
 						throw new ConfigurationErrorsException(string.Format("Extension type {0} does not implement {1}", type.FullName, typeof(IMigrationExtension).FullName));
 				}
@@ -643,11 +643,11 @@ namespace EPiServer.Migration
 		public MigrationErrorEventArgs(Exception e, string additionalInformation)
 		{
 			_error = e;
-			_additionalInfomation = additionalInformation;
+			_additionalInformation = additionalInformation;
 		}
 
         private Exception _error;
-        private string _additionalInfomation;
+        private string _additionalInformation;
 
 		public Exception Error
 		{
@@ -656,7 +656,7 @@ namespace EPiServer.Migration
 
 		public string AdditionalInfomation
 		{
-			get { return _additionalInfomation; }
+			get { return _additionalInformation; }
 		}
 
         }

@@ -6,7 +6,7 @@ namespace EPiServer.Migration
 	public class MigrationFileSystemEventArgs : MigrationEventArgs
 	{
 		private string _virtualName;
-		private FileSystemMapping _ufsMappping;
+		private FileSystemMapping _ufsMapping;
 		/// <summary>
 		/// Handled starts false and is only set by a subscriber. Fire_MigrateUnknownFileSystem
 		/// stops calling further handlers once it is true.
@@ -20,13 +20,13 @@ namespace EPiServer.Migration
 			: base(context)
 		{
 			_virtualName = virtualName;
-			_ufsMappping = ufsMapping;
+			_ufsMapping = ufsMapping;
 		}
 
 		public FileSystemMapping UFSMapping
 		{
-			get { return _ufsMappping; }
-			set { _ufsMappping = value; }
+			get { return _ufsMapping; }
+			set { _ufsMapping = value; }
 		}
 
 		public string VirtualName

@@ -248,7 +248,7 @@ namespace EPiServer.Migration
                 MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Migrating Profile Properties...");
 
                 MigrateUsersProperty migrateUserProperty = new MigrateUsersProperty();
-                int profileCount = migrateUserProperty.MigratePerofileInfo();
+                int profileCount = migrateUserProperty.MigrateProfileInfo();
 
                 MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, string.Format("Finished Migrating Profile Properties. Total properties are {0} ", profileCount.ToString()));
 
@@ -317,7 +317,7 @@ namespace EPiServer.Migration
             if (!MigrationEngine.ConfigurationHandler.NewMigration)
             {
                 //We dont want to suggest static file root in update mode
-                XmlNode desionRelativePath = MigrationEngine.ConfigurationHandler.TargetConfig.StaticFileLocationTemplate;
+                XmlNode staticFileTemplate = MigrationEngine.ConfigurationHandler.TargetConfig.StaticFileLocationTemplate;
                 MigrationEngine.ConfigurationHandler.TargetConfig.PhysicalVppRoot = PhysicalVppRoot;
             }
 
@@ -518,8 +518,8 @@ namespace EPiServer.Migration
 
             // The response must contain /report/status and /report/ConvertedProperties, or
             // accessing InnerText throws; failedProperties and description are optional.
-            string status = (string)xmldoc.SelectSingleNode("/report/status").InnerText;
-            string convertedCount = (string)xmldoc.SelectSingleNode("/report/ConvertedProperties").InnerText;
+            string status = xmldoc.SelectSingleNode("/report/status").InnerText;
+            string convertedCount = xmldoc.SelectSingleNode("/report/ConvertedProperties").InnerText;
             XmlNode failProp = xmldoc.SelectSingleNode("/report/failedProperties");
             if (failProp != null && !String.IsNullOrEmpty(failProp.InnerText))
             {
@@ -568,7 +568,6 @@ namespace EPiServer.Migration
             string url = MigrationEngine.ConfigurationHandler.TargetConfig.SiteUrl + "ConvertLinks.aspx?stop=true";
             HttpWebRequest request = WebRequest.Create(new System.Uri(url)) as HttpWebRequest;
 
-            // Get the response to the HttpWebRequest.
             request.UserAgent = "Mozilla/4.0 (compatible; MSIE 5.5; Windows NT 4.0)";
             // The response is requested only to deliver the stop request; it is closed unread.
             request.GetResponse().Close();

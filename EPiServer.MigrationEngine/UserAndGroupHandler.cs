@@ -85,9 +85,9 @@ namespace EPiServer.Migration
             }
 
             // Source site connection string
-            System.Configuration.Configuration sourceConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            sourceConfig.ConnectionStrings.ConnectionStrings["EPiServerDB"].ConnectionString = MigrationEngine.CurrentContext.ConfigurationHandler.SourceConfig.ConnectionString;
-            sourceConfig.Save(ConfigurationSaveMode.Modified);
+            System.Configuration.Configuration appConfig = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            appConfig.ConnectionStrings.ConnectionStrings["EPiServerDB"].ConnectionString = MigrationEngine.CurrentContext.ConfigurationHandler.SourceConfig.ConnectionString;
+            appConfig.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("connectionStrings");
             _setConnectionString = true;
         }
