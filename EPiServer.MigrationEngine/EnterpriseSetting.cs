@@ -42,13 +42,13 @@ namespace EPiServer.Migration
             // Every method reads the Enterprise section from the source config and writes to the
             // target config.
             XmlNode enterpriseNode = _sourceConfig.WebConfigXml.SelectSingleNode("configuration/episerver/Enterprise");
-            XmlNodeList xNdLst = null;
+            XmlNodeList appSettingsNodes = null;
             if (enterpriseNode == null) return "";
-            xNdLst = enterpriseNode.SelectNodes("appSettings");
+            appSettingsNodes = enterpriseNode.SelectNodes("appSettings");
             
             // An index past the last appSettings element yields "" instead of throwing.
-            if (xNdLst.Count - 1 < index) return "";
-            XmlNode appSettingsNode = xNdLst[index];
+            if (appSettingsNodes.Count - 1 < index) return "";
+            XmlNode appSettingsNode = appSettingsNodes[index];
             // The key is concatenated into the XPath, so a quote inside the key name breaks the
             // query.
             XmlNode attributeKey = appSettingsNode.SelectSingleNode("add[@key='" + attributeKeyName + "']");
@@ -62,8 +62,8 @@ namespace EPiServer.Migration
         /// <returns>true, if configuration node is found in the site; ortherwise, return false. </returns>
         public bool IsEnterpriseEnvironment()
         {
-            XmlNode cfg = _sourceConfig.WebConfigXml.SelectSingleNode("configuration/episerver/Enterprise");
-            _isEnterpriseEnvironment = cfg == null ? false : true;
+            XmlNode enterpriseNode = _sourceConfig.WebConfigXml.SelectSingleNode("configuration/episerver/Enterprise");
+            _isEnterpriseEnvironment = enterpriseNode != null;
 
             return _isEnterpriseEnvironment;
         }
@@ -92,22 +92,22 @@ namespace EPiServer.Migration
                 return;
             }
             
-            bool subscribeRemoteEnents = false;
+            bool subscribeRemoteEvents = false;
             int settingsCount = settingsList.Count;
             if (settingsCount > 0)
             {
-                string pageNeedConvertUrl = MigrationEngine.ConfigurationHandler.TargetConfig.SiteUrl;
-                string contextUrl = MigrationEngine.ConfigurationHandler.TargetConfig.UtilUrl;
-                string ctxCoreUrl = MigrationEngine.ConfigurationHandler.TargetConfig.UiUrl;
+                string siteUrl = MigrationEngine.ConfigurationHandler.TargetConfig.SiteUrl;
+                string utilUrl = MigrationEngine.ConfigurationHandler.TargetConfig.UtilUrl;
+                string uiUrl = MigrationEngine.ConfigurationHandler.TargetConfig.UiUrl;
 
-                pageNeedConvertUrl = GetStringAfterUrl(pageNeedConvertUrl);
-                contextUrl = GetStringAfterUrl(contextUrl);
-                ctxCoreUrl = GetStringAfterUrl(ctxCoreUrl);
-                subscribeRemoteEnents = EnableRemoteEvents();
+                siteUrl = GetStringAfterUrl(siteUrl);
+                utilUrl = GetStringAfterUrl(utilUrl);
+                uiUrl = GetStringAfterUrl(uiUrl);
+                subscribeRemoteEvents = EnableRemoteEvents();
                 
                 // A wildcard site host "*" is inserted into the first site before it is cloned.
                 // Every clone then carries a siteHosts element, which is emptied below.
-                AppandSiteHostElement(sitesNode.FirstChild, "*");
+                AppendSiteHostElement(sitesNode.FirstChild, "*");
                 for (int i = 0; i < settingsCount; i++)
                 {
                     // The first appSettings element maps to the existing site, and only its short
@@ -117,7 +117,7 @@ namespace EPiServer.Migration
                         MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "Converting the first site");
 
                         SetSiteSettingAttribute(sitesNode.FirstChild, "siteShortName", "siteShortName" + Convert.ToString(i));
-                        SetSiteSettingAttribute(sitesNode.FirstChild, "enableRemoteEvents", (subscribeRemoteEnents ? "true" : "false"));
+                        SetSiteSettingAttribute(sitesNode.FirstChild, "enableRemoteEvents", (subscribeRemoteEvents ? "true" : "false"));
                     }
                     else
                     {
@@ -131,11 +131,11 @@ namespace EPiServer.Migration
                         SetAttribute(newNode, "applicationId", "");
                         SetSiteSettingAttribute(newNode, "siteShortName", "siteShortName" + Convert.ToString(i));
                         SetSiteHostElementAttribute(newNode, "");
-                        SetSiteSettingAttribute(newNode, "siteUrl", hostUrl + pageNeedConvertUrl);
-                        SetSiteSettingAttribute(newNode, "uiUrl", hostUrl + ctxCoreUrl);
-                        SetSiteSettingAttribute(newNode, "utilUrl", hostUrl + contextUrl);
+                        SetSiteSettingAttribute(newNode, "siteUrl", hostUrl + siteUrl);
+                        SetSiteSettingAttribute(newNode, "uiUrl", hostUrl + uiUrl);
+                        SetSiteSettingAttribute(newNode, "utilUrl", hostUrl + utilUrl);
                         SetSiteSettingAttribute(newNode, "pageStartId", GetAppSettingsAttribute(i, "EPnStartPage"));
-                        SetSiteSettingAttribute(newNode, "enableRemoteEvents", (subscribeRemoteEnents ? "true" : "false"));
+                        SetSiteSettingAttribute(newNode, "enableRemoteEvents", (subscribeRemoteEvents ? "true" : "false"));
                         SetSiteSettingAttribute(newNode, "enableEvents", "true");
                         sitesNode.AppendChild(newNode);
                     }
@@ -144,7 +144,7 @@ namespace EPiServer.Migration
                                                          "Please set the The ApplicationIds, siteUrl, uiUrl, utilUrl for each site " +
                                                          "Please see the Enterprise migeration manual for more info.");
 
-                if (subscribeRemoteEnents)
+                if (subscribeRemoteEvents)
                 {
                     // The event subscriber module is added only when the source config lists cache
                     // listeners.
@@ -161,12 +161,12 @@ namespace EPiServer.Migration
             MigrationEngine.CurrentContext.Log.Write(LogLevel.Information, "The Enterprise migeration is finished.");
         }
 
-        private string GetStringAfterUrl(string s)
+        private string GetStringAfterUrl(string url)
         {
-            string prefix = s.StartsWith("https://") ? "https://" : "http://";
-            if (s.StartsWith(prefix))
+            string prefix = url.StartsWith("https://") ? "https://" : "http://";
+            if (url.StartsWith(prefix))
             {
-                string suffix = s.ToLower().Replace(prefix, "");
+                string suffix = url.ToLower().Replace(prefix, "");
                 int endIndex = suffix.IndexOf("/");
                 if (endIndex == -1)
                     return "/";
@@ -174,7 +174,7 @@ namespace EPiServer.Migration
             }
             // A value with no scheme is treated as a path and gets a leading slash if it lacks
             // one.
-            return s.StartsWith("/") ? s : "/" + s; 
+            return url.StartsWith("/") ? url : "/" + url; 
         }
 
         private void SetEventSubscriberHostModule()
@@ -197,12 +197,12 @@ namespace EPiServer.Migration
             modules.AppendChild(eventSubscriberHostModule);
         }
 
-        private void AppandSiteHostElement(XmlNode sitesNode, string addNameAttributeValue)
+        private void AppendSiteHostElement(XmlNode siteNode, string addNameAttributeValue)
         {   
             XmlDocument xmlDoc = _targetConfig.WebConfigXml;
             
             XmlNode siteHosts = xmlDoc.CreateElement("siteHosts", _nsmgr.LookupNamespace("epi"));
-            sitesNode.InsertBefore(siteHosts, sitesNode.FirstChild);
+            siteNode.InsertBefore(siteHosts, siteNode.FirstChild);
             
             XmlNode siteHostElement = xmlDoc.CreateElement("add", _nsmgr.LookupNamespace("epi"));
             XmlAttribute attr;

@@ -26,7 +26,7 @@ namespace EPiServer.Migration
         /// Counts as multi-language only when the source has more than one language branch row. The
         /// answer is cached after the first call, so later calls never query again.
         /// </summary>
-        private bool IsMultiLangaugeSite()
+        private bool IsMultiLanguageSite()
         {
             if (_isMultiLanguage != null) return _isMultiLanguage.Value;
 
@@ -52,7 +52,7 @@ namespace EPiServer.Migration
         /// </summary>
         public void SetShowGlobalizationUserInterface()
         {
-            if (IsMultiLangaugeSite())
+            if (IsMultiLanguageSite())
             {
                 // The namespace manager must be built before SetSiteSettingAttribute and
                 // SetAttribute run, because both resolve the "epi" prefix through it.

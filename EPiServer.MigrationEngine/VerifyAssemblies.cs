@@ -8,7 +8,7 @@ namespace EPiServer.Migration
     {
         public IList<string> Verify4AssembliesInGAC()
         {
-            List<string> list = new List<string>();
+            List<string> errors = new List<string>();
 
             List<string> assemblies = new List<string>();
             assemblies.Add("EPiServer, Version=4.62.0.533, culture=neutral, publicKeyToken=8fe83dea738b45b7");
@@ -27,18 +27,18 @@ namespace EPiServer.Migration
                 }
                 catch (Exception)
                 {
-                    list.Add(string.Format("Could not load {0} from GAC", s));
+                    errors.Add(string.Format("Could not load {0} from GAC", s));
                 }
             }
-            return list;
+            return errors;
         }
 
         public string LoadAssemblyFromPath(string path, int expectedMajor, int expectedMinor, int expectedBuild, int expectedRevision)
         {
-            Assembly a;
+            Assembly assembly;
             try
             {
-                a = Assembly.LoadFile(path);
+                assembly = Assembly.LoadFile(path);
             }
             catch (Exception e)
             {
@@ -47,9 +47,9 @@ namespace EPiServer.Migration
 
             System.Version requiredVersion = new Version(expectedMajor, expectedMinor, expectedBuild, expectedRevision);
 
-            if (a.GetName().Version.CompareTo(requiredVersion) != 0)
+            if (assembly.GetName().Version.CompareTo(requiredVersion) != 0)
             {
-                return string.Format("Current version {0} is not supported. Required version is {1}", a.FullName, requiredVersion.ToString());
+                return string.Format("Current version {0} is not supported. Required version is {1}", assembly.FullName, requiredVersion.ToString());
             }
             return string.Empty;
         }

@@ -215,7 +215,7 @@ namespace EPiServer.Migration
             WindowsPrincipal wp = new WindowsPrincipal( cIdentity );
 
             // Hold the resulting rights that are applicable to the current user
-            FileSystemRights result = (FileSystemRights)0;
+            FileSystemRights result = 0;
 
             // Loop through each rule and filter out explisit deny access
             foreach ( FileSystemAccessRule rule in ruleCollection )

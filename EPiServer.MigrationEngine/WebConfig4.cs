@@ -70,7 +70,7 @@ namespace EPiServer.Migration
 				// Only Read is required on the source folders. The target VPP root needs Modify.
 				AuthorizationRuleCollection collection = ufsDir.GetAccessControl().GetAccessRules(true, true, typeof(NTAccount));
 				if (!HasFileSystemRights(collection, FileSystemRights.Read))
-					errors.Add(string.Format("Migration user must have read rights to '{0}'", ufsDir.FullName)); ;
+					errors.Add(string.Format("Migration user must have read rights to '{0}'", ufsDir.FullName));
 			}
 			// Try to map separate upload folder VPP if site has one defined
 
@@ -83,7 +83,7 @@ namespace EPiServer.Migration
                 {
                     AuthorizationRuleCollection collection = uploadVppDir.GetAccessControl().GetAccessRules(true, true, typeof(NTAccount));
                     if (!HasFileSystemRights(collection, FileSystemRights.Read))
-                        errors.Add(string.Format("Migration user must have read rights to '{0}'", uploadVppDir.FullName)); ;
+                        errors.Add(string.Format("Migration user must have read rights to '{0}'", uploadVppDir.FullName));
                 }
                 // The upload mapping is added even when its folder is missing; the error is
                 // already in the list. It becomes the page directory only when no handler claimed
@@ -99,7 +99,7 @@ namespace EPiServer.Migration
 				if (uploadIsMapped)
 					((XmlElement)_fileMappings[uploadDir].ConfigNode).SetAttribute("pageDirectory", "True");
 				else
-					errors.Add("No UFS handler was set to handle page files. One must have pageDirectory=true"); ;
+					errors.Add("No UFS handler was set to handle page files. One must have pageDirectory=true");
 			}
 			return errors;
 		}
@@ -173,7 +173,7 @@ namespace EPiServer.Migration
 		/// </summary>
 		private DirectoryInfo GetUFSDirectory(XmlNode ufsConfig, ref List<string> errors)
 		{
-			DirectoryInfo data;
+			DirectoryInfo directory;
 			string vName = ufsConfig.Attributes["virtualName"].Value;
 			FileSystemType ufsType = GetFileSystemType(ufsConfig);
 			// virtualShare must be present and parse as a bool, otherwise this throws.
@@ -195,7 +195,7 @@ namespace EPiServer.Migration
 				{
 					// PhysicalPath wins over FilePath when both are given, and it is used as
 					// written without any existence check.
-					data = new DirectoryInfo(customSettings.Attributes["PhysicalPath"].Value);
+					directory = new DirectoryInfo(customSettings.Attributes["PhysicalPath"].Value);
 				}
 				else if (customSettings.Attributes["FilePath"] != null)
 				{
@@ -206,8 +206,8 @@ namespace EPiServer.Migration
 					if (physicalPath.StartsWith("\\"))
 						physicalPath = physicalPath.Substring(1);
 					// UFS filepath is relative physical path
-					data = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(Location), physicalPath));
-					if (!data.Exists)
+					directory = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(Location), physicalPath));
+					if (!directory.Exists)
 						errors.Add(string.Format("Could not locate physical root for '{0}'. If it is a IIS virtual directory move folder inside application root before migration.", physicalPath));
 				}
 				else
@@ -220,9 +220,9 @@ namespace EPiServer.Migration
 			else
 			{
 				//2) virtualShare="false": Map to folder relative to webroot
-				data = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(Location), vName));
+				directory = new DirectoryInfo(Path.Combine(Path.GetDirectoryName(Location), vName));
 			}
-			return data;
+			return directory;
 		}
 
 
@@ -371,7 +371,6 @@ namespace EPiServer.Migration
 		{
 			bool isValidMapping = false;
 			
-			string ufsType = ufsNode.Attributes["type"].Value;
 			string vName = ufsNode.Attributes["virtualName"].Value;
 			// The customFileSummary path is converted to a physical path, and is empty when the
 			// attribute is absent.

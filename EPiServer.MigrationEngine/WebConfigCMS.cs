@@ -196,8 +196,8 @@ namespace EPiServer.Migration
         {
             get
             {
-                string a = "workflowRuntime/Services/add[@type='WFTools.Services.Persistence.Ado.AdoPersistenceService, EPiServer.WFTools.Services,Culture=neutral']";
-                return WebConfigXml.DocumentElement.SelectSingleNode(a);
+                string xpath = "workflowRuntime/Services/add[@type='WFTools.Services.Persistence.Ado.AdoPersistenceService, EPiServer.WFTools.Services,Culture=neutral']";
+                return WebConfigXml.DocumentElement.SelectSingleNode(xpath);
             }
         }
 
@@ -205,8 +205,8 @@ namespace EPiServer.Migration
         {
             get
             {
-                string a = "workflowRuntime/Services/add[@type='WFTools.Services.Batching.Ado.AdoWorkBatchService, EPiServer.WFTools.Services']";
-                return WebConfigXml.DocumentElement.SelectSingleNode(a);
+                string xpath = "workflowRuntime/Services/add[@type='WFTools.Services.Batching.Ado.AdoWorkBatchService, EPiServer.WFTools.Services']";
+                return WebConfigXml.DocumentElement.SelectSingleNode(xpath);
             }
         }
 
@@ -515,7 +515,7 @@ namespace EPiServer.Migration
                 {
                     // Any system.webServer/modules element counts as IIS7. The result is cached
                     // for the lifetime of the object.
-                    _isIIS7 = WebConfigXml.DocumentElement.SelectSingleNode("system.webServer/modules") == null ? false : true;
+                    _isIIS7 = WebConfigXml.DocumentElement.SelectSingleNode("system.webServer/modules") != null;
                 }
                 return _isIIS7.Value;
             }

@@ -126,7 +126,7 @@ namespace EPiServer.Migration
         }
 
         /// <summary>
-        /// Resets byPassAccessCheck to false for page folders that failed migration
+        /// Resets byPassAccessCheck to false for page folders that did not fail migration
         /// </summary>
         /// <param name="failedConversions"></param>
         internal void ResetByPassAccessCheck(List<string> failedConversions)
